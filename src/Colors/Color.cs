@@ -123,7 +123,7 @@ public sealed class Color : IEquatable<Color>
         double l = new[] { 1.0, 1.0, .65, .65, .5, .5, .3, .3, .15, .15 }[s];
         double c = (s % 2 == 0 ? 1d : .5d) * l;
         double x = c * (1d - Math.Abs(h / 60d % 2d - 1d));
-        var (r, g2, b2) = h / 60d switch
+        var (r, g2, b2) = (h / 60d) switch
         {
             < 1 => (c, x, 0d),
             < 2 => (x, c, 0d),

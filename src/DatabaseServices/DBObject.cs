@@ -32,7 +32,7 @@ namespace EvvoNia.DatabaseServices
 		/// <summary>
 		/// Set only by Abrir.
 		/// </summary>
-		internal Transaction tr;
+		internal Transaction? tr;
 		/// <summary>
 		/// Local copy of the property list: dotted pairs (code . value) and, for points and the
 		/// extended-data block, arrays whose first element is the code.
@@ -100,7 +100,7 @@ namespace EvvoNia.DatabaseServices
 			var d = L.Lista(L.Call("entget", id.Lisp())).ToList();
 			return TipoDeDxf(Codigo(d, 0, 0) as string ?? "", d);
 		}
-		internal static DBObject Abrir(ObjectId id, OpenMode modo, bool borrado, Transaction t)
+		internal static DBObject Abrir(ObjectId id, OpenMode modo = OpenMode.ForRead, bool borrado = false, Transaction? t = null)
 		{
 			if (id.IsNull)
 				throw new EvvoNia.Runtime.Exception(ErrorStatus.NullObjectId);

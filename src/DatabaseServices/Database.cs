@@ -279,7 +279,7 @@ public sealed class Database : DisposableWrapper
             return;
         }
         // The result is taken as non-null via the ! operator.
-        var obj = DBObject.Abrir(id, OpenMode.ForRead, existe: false)!;
+        var obj = DBObject.Abrir(id, OpenMode.ForRead, borrado: false)!;
         (n == "OBJECTAPPENDED" ? anadido : modificado)?.Invoke(this, new ObjectEventArgs(obj));
     }
 

@@ -9,6 +9,7 @@
 using EvvoNia.Colors;
 using EvvoNia.Geometry;
 using EvvoNia.Runtime;
+using Exception = EvvoNia.Runtime.Exception;
 
 namespace EvvoNia.DatabaseServices;
 

@@ -10,7 +10,7 @@
  */
 using System;
 using System.Linq;
-using LC = EvvoNia.Runtime.L;
+using LC = EvvoNia.DatabaseServices.L;
 using EvvoNia.Geometry;
 
 namespace EvvoNia.DatabaseServices;
@@ -36,16 +36,16 @@ public sealed class AttributeCollection : System.Collections.IEnumerable
         // An insert not yet in the drawing has no following entities, so an empty list is returned
         // without calling the host.
         if (ins.id.IsNull) return r;
-        object e = EvvoNia.Runtime.L.Call("entnext", ins.id.Lisp());
+        object e = EvvoNia.DatabaseServices.L.Call("entnext", ins.id.Lisp());
         while (e is EvvoNia.Runtime.EntityName name)
         {
             var datos = new System.Collections.Generic.List<object>();
-            datos.AddRange(EvvoNia.Runtime.L.Lista(EvvoNia.Runtime.L.Call("entget", name)));
+            datos.AddRange(EvvoNia.DatabaseServices.L.Lista(EvvoNia.DatabaseServices.L.Call("entget", name)));
             // Only a contiguous run of ATTRIB entities right after the insert is collected; the
             // first entity of any other type ends the scan.
             if ((DBObject.Codigo(datos, 0) as string) != "ATTRIB") break;
             r.Add(ObjectId.De(name.Handle));
-            e = EvvoNia.Runtime.L.Call("entnext", name);
+            e = EvvoNia.DatabaseServices.L.Call("entnext", name);
         }
         return r;
     }
@@ -67,7 +67,7 @@ public sealed class AttributeCollection : System.Collections.IEnumerable
         EvvoNia.Runtime.EntityName nuevo;
         // The host function receives the insert's name followed by every entry of the attribute's
         // list as separate arguments; any result other than an entity name counts as failure.
-        if (EvvoNia.Runtime.L.Call(
+        if (EvvoNia.DatabaseServices.L.Call(
                 "net--atributo", ins.id.Lisp(), attributeToAdd.datos.ToArray()
             ) is EvvoNia.Runtime.EntityName name)
             nuevo = name;

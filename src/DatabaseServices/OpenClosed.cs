@@ -100,6 +100,7 @@ namespace EvvoNia.DatabaseServices
     public sealed class ObjectIdCollection : Collection<ObjectId>
     {
         public ObjectIdCollection() { }
+        public ObjectIdCollection(ObjectId[] ids) => AddRange(ids);
         /// <summary>
         /// Adds one item at a time and keeps duplicates.
         /// </summary>
@@ -330,7 +331,7 @@ namespace EvvoNia.DatabaseServices
         /// <summary>
         /// Only int or double convert; a string such as "3", or null, returns def.
         /// </summary>
-        internal static double D(object? v, double def = 0.0) => v is int or double ? Convert.ToDouble(v, System.Globalization.CultureInfo.InvariantCulture) : def;
+        internal static double D(this object? v, double def = 0.0) => v is int or double ? Convert.ToDouble(v, System.Globalization.CultureInfo.InvariantCulture) : def;
         /// <summary>
         /// Anything that is not an array, including null, becomes an empty sequence.
         /// </summary>

@@ -9,6 +9,7 @@
 using System.Collections;
 using EvvoNia.Geometry;
 using EvvoNia.Runtime;
+using Exception = EvvoNia.Runtime.Exception;
 
 namespace EvvoNia.DatabaseServices;
 
@@ -252,7 +253,7 @@ public sealed class BlockTableRecord : SymbolTableRecord, IEnumerable
     }
 
     public bool HasAttributeDefinitions =>
-        Contenido().Any(e => DBObject.Codigo([.. L.Lista(L.Call("entget", [e.Lisp()]))]) as string == "ATTDEF");
+        Contenido().Any(e => DBObject.Codigo([.. L.Lista(L.Call("entget", [e.Lisp()]))], 0) as string == "ATTDEF");
 
     public ObjectId AppendEntity(Entity entity)
     {

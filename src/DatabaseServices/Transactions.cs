@@ -6,6 +6,7 @@
  * AddNewlyCreatedDBObject to the top transaction and throws when there is none.
  */
 using EvvoNia.Runtime;
+using Exception = EvvoNia.Runtime.Exception;
 
 namespace EvvoNia.DatabaseServices;
 

@@ -196,6 +196,35 @@ public static class Puente
 	[UnmanagedCallersOnly]
 	public static unsafe void Liberar(byte* p) => NativeMemory.Free(p);
 
+	// --- La otra dirección: las peticiones de C# al ejecutor ---
+
+	/// <summary>La función del ejecutor que atiende una petición, y la que libera su respuesta.</summary>
+	private static unsafe delegate* unmanaged<byte*, int, byte**, int*, int> ejecutor;
+	private static unsafe delegate* unmanaged<byte*, void> ejecutorLiberar;
+
+	/// <summary>
+	/// The host calls this once at start-up with its own request function, which has the same
+	/// shape as Llamar, and the function that frees the replies it hands back.
+	/// </summary>
+	[UnmanagedCallersOnly]
+	public static unsafe void Conectar(delegate* unmanaged<byte*, int, byte**, int*, int> llamar, delegate* unmanaged<byte*, void> liberar)
+	{
+		ejecutor = llamar;
+		ejecutorLiberar = liberar;
+	}
+
+	/// <summary>Una petición al ejecutor y su respuesta, ambas JSON.</summary>
+	internal static unsafe JsonObject LlamarRust(JsonObject req)
+	{
+		if (ejecutor == null) throw new InvalidOperationException("El ejecutor no se ha conectado (Puente.Conectar).");
+		var datos = Encoding.UTF8.GetBytes(req.ToJsonString());
+		byte* salida = null;
+		int n = 0;
+		fixed (byte* p = datos) ejecutor(p, datos.Length, &salida, &n);
+		try { return JsonNode.Parse(new ReadOnlySpan<byte>(salida, n))!.AsObject(); }
+		finally { ejecutorLiberar(salida); }
+	}
+
 	/// <summary>Una línea destinada a la consola de AutoLISP.</summary>
 	internal static void Tx(string que) =>
 		Lisp.Enviar(new JsonObject { ["tx"] = que });
@@ -410,7 +439,7 @@ internal static class Codec
 		string s => s,
 		Symbol s => new JsonObject { ["s"] = s.Name },
 		EntityName e => new JsonObject { ["e"] = e.Handle },
-		Api.Entity e => new JsonObject { ["e"] = e.Name.Handle },
+		DatabaseServices.Entity e => new JsonObject { ["e"] = e.ObjectId.Lisp().Handle },
 		Geometry.Point3d p => new JsonArray(Real(p.X), Real(p.Y), Real(p.Z)),
 		Geometry.Point2d p => new JsonArray(Real(p.X), Real(p.Y)),
 		Geometry.Vector3d v3 => new JsonArray(Real(v3.X), Real(v3.Y), Real(v3.Z)),

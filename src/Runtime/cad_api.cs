@@ -71,7 +71,7 @@ public sealed class CommandClassAttribute : Attribute
 }
 
 /// <summary>Error de Lisp propagado a C#; indica si fue una cancelación.</summary>
-public sealed class LispException : Exception
+public sealed class LispException : System.Exception
 {
     /// <summary>
     /// Lisp.Enviar sets Cancelled to true only when the reply carries a "c" field equal to true.
