@@ -189,6 +189,9 @@ public readonly struct Point2d : IEquatable<Point2d>
   public Point3d Convert3d(Vector3d normal, double elevation)
     => new Point3d(X, Y, elevation).TransformBy(Matrix3d.PlaneToWorld(normal));
 
+  /// <summary>Con traslación.</summary>
+  public Point2d TransformBy(Matrix2d m) => m.Pt(this);
+
   /// <summary>Vector de b a a.</summary>
   public static Vector2d operator -(Point2d a, Point2d b) => new(a.X - b.X, a.Y - b.Y);
 
@@ -199,6 +202,7 @@ public readonly struct Point2d : IEquatable<Point2d>
   public bool Equals(Point2d other) => this == other;
   public override bool Equals(object? obj) => obj is Point2d o && this == o;
   public override int GetHashCode() => HashCode.Combine(X, Y);
+  public override string ToString() => Geo.Texto(CultureInfo.InvariantCulture, null, X, Y);
 }
 
 /// <summary>Vector 2D. Inmutable: objeto valor.</summary>
@@ -215,6 +219,9 @@ public readonly struct Vector2d
 
   /// <summary>El mismo vector con z=0.</summary>
   public Vector3d Convert3d() => new(X, Y, 0);
+
+  /// <summary>Sin traslación.</summary>
+  public Vector2d TransformBy(Matrix2d m) => m.Vec(this);
 }
 
 /// <summary>Ayudas comunes de la geometría.</summary>

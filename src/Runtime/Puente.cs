@@ -439,7 +439,7 @@ internal static class Codec
 		string s => s,
 		Symbol s => new JsonObject { ["s"] = s.Name },
 		EntityName e => new JsonObject { ["e"] = e.Handle },
-		DatabaseServices.Entity e => new JsonObject { ["e"] = e.ObjectId.Lisp().Handle },
+		DatabaseServices.Entity e => Escribir(e.ObjectId),
 		Geometry.Point3d p => new JsonArray(Real(p.X), Real(p.Y), Real(p.Z)),
 		Geometry.Point2d p => new JsonArray(Real(p.X), Real(p.Y)),
 		Geometry.Vector3d v3 => new JsonArray(Real(v3.X), Real(v3.Y), Real(v3.Z)),

@@ -183,6 +183,9 @@ public class GeometriaTests
         Assert.True(Q(1, 1) == En(r, Q(2, 0)));
         Assert.True(Q(5, 3) == En(s, Q(3, 1)));
         Assert.True(Q(-2, 4) == En(r * s, Q(3, 1)));
+        Assert.True(Q(1, 1) == Q(2, 0).TransformBy(r));
+        Assert.Equal(-1, new Vector2d(1, 1).TransformBy(r).X, 9);
+        Assert.Equal(1, new Vector2d(1, 1).TransformBy(r).Y, 9);
         Assert.Equal(9, s.GetDeterminant(), 9);
         var m = r * s * Matrix2d.Displacement(new Vector2d(1, 2));
         Assert.True((m.Inverse() * m).IsEqualTo(Matrix2d.Identity, Fina));

@@ -98,6 +98,7 @@ public static class PuenteOrdenes
         "id" => Db.LayerZero,
         "idnulo" => ObjectId.Null,
         "entidad" => Nueva(new DBPoint(new Point3d(1, 1, 0))),
+        "entidadnueva" => new Line(Point3d.Origin, new Point3d(1, 1, 0)),
         "typedvalue" => new TypedValue(8, "0"),
         "rbuno" => new ResultBuffer(new TypedValue((int)LispDataType.Int16, (short)9)),
         _ => new object(),
@@ -299,6 +300,7 @@ public class PuenteTests
     [InlineData("id", "<Entity name: b>")]
     [InlineData("idnulo", "nil")]
     [InlineData("entidad", "<Entity name: 20>")]
+    [InlineData("entidadnueva", "nil")]
     [InlineData("typedvalue", "(8 . \"0\")")]
     [InlineData("otro", "; error: System.ArgumentException: AutoLISP no admite System.Object")]
     public void ResultadoCodificado(string clave, string impreso)
