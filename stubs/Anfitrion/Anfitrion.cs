@@ -35,6 +35,8 @@ internal sealed class Anfitrion
     // Los VLA-OBJECT entregados, por número.
     private readonly Dictionary<long, Vla> vlas = [];
     private long ultimoVla;
+    // Las respuestas que command deja a las peticiones de la orden que arranca.
+    private Queue<string> pendientes = new();
 
     internal Dibujo Dibujo { get; private set; }
 
@@ -172,6 +174,7 @@ internal sealed class Anfitrion
     /// <summary>Op "invocar" de un comando, entre sus avisos de inicio y de fin.</summary>
     private void Comando(string nombre, int id)
     {
+        var (nombres, activa) = (Dibujo.Variables["CMDNAMES"], Dibujo.Variables["CMDACTIVE"]);
         Dibujo.Variables["CMDNAMES"] = nombre;
         Dibujo.Variables["CMDACTIVE"] = 1;
         try
@@ -183,10 +186,40 @@ internal sealed class Anfitrion
         }
         finally
         {
-            Dibujo.Variables["CMDNAMES"] = "";
-            Dibujo.Variables["CMDACTIVE"] = 0;
+            Dibujo.Variables["CMDNAMES"] = nombres;
+            Dibujo.Variables["CMDACTIVE"] = activa;
         }
     }
+
+    /// <summary>
+    /// command: echoes the command and its arguments. A command of the plug-in runs as a typed one,
+    /// the arguments after its name answering its prompts in order; the host's own commands do
+    /// their part in Funciones.Orden. A leading "_" and "." are prefixes the host ignores.
+    /// </summary>
+    internal object? Orden(object?[] x)
+    {
+        var textos = x.Select(Tecleado).ToList();
+        salida.WriteLine("Comando: " + string.Join(" ", textos));
+        if (textos.Count == 0) return null;
+        var nombre = textos[0].TrimStart('_', '.');
+        if (!comandos.TryGetValue(nombre, out var id)) return Funciones.Orden(this, nombre, x[1..]);
+        var antes = pendientes;
+        pendientes = new Queue<string>(textos.Skip(1));
+        try { Comando(nombre.ToUpperInvariant(), id); }
+        finally { pendientes = antes; }
+        return null;
+    }
+
+    /// <summary>Un argumento de command como se teclea: un punto "x,y,z", una entidad por su handle, nil vacío.</summary>
+    private static string Tecleado(object? v) => v switch
+    {
+        null => "",
+        string s => s,
+        double d => d.ToString("R", System.Globalization.CultureInfo.InvariantCulture),
+        EntityName e => e.Handle.ToString("X"),
+        object[] p => string.Join(",", p.Select(Tecleado)),
+        _ => Lector.Texto(v),
+    };
 
     /// <summary>Op "invocar" de una función Lisp del complemento.</summary>
     private object? Funcion(int id, object?[] args)
@@ -311,8 +344,10 @@ internal sealed class Anfitrion
     internal string LeerLinea(string pregunta)
     {
         salida.Write(pregunta);
-        var l = entrada.ReadLine();
-        if (l is not null && Eco) salida.WriteLine(l);
+        // Lo que dejó command va antes que lo escrito, y se ve como escrito.
+        bool dada = pendientes.TryDequeue(out var l);
+        if (!dada) l = entrada.ReadLine();
+        if (l is not null && (Eco || dada)) salida.WriteLine(l);
         if (l is null || l.Trim() == "^C") { salida.WriteLine("*Cancelar*"); throw new Cancelado(); }
         return l.Trim();
     }

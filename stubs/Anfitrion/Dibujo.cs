@@ -193,11 +193,12 @@ internal sealed class Dibujo
             var nombre = d.OfType<DottedPair>().FirstOrDefault(p => p.Car is 2)?.Cdr as string;
             if (string.IsNullOrEmpty(nombre) || Registro(tipo, nombre) is not null) return null;
             var base0 = tipo switch { "LAYER" => Capa(nombre), "STYLE" => Estilo(nombre), _ => [Par(0, tipo), Par(2, nombre), Par(70, 0)] };
-            // Los valores dados sustituyen a los de partida.
+            // Los valores dados sustituyen a los de partida; los que se repiten (49) se añaden todos.
+            int partida = base0.Count;
             foreach (var x in d.Skip(1))
             {
                 int c = x is DottedPair { Car: int k } ? k : (int)((object?[])x)[0]!;
-                int i = base0.FindIndex(y => y is DottedPair { Car: int k2 } && k2 == c);
+                int i = base0.FindIndex(0, partida, y => y is DottedPair { Car: int k2 } && k2 == c);
                 if (i >= 0) base0[i] = x; else base0.Add(x);
             }
             return Nuevo(base0, Tabla(tipo));

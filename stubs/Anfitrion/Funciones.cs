@@ -3,7 +3,8 @@
  * answered over the in-memory drawing. Each takes its arguments as the API sends them and returns
  * what the host's own function returns; nil is null. The prompt functions read the next typed line
  * as the user's answer: a point as "x,y[,z]" (or "@dx,dy" from the base point), a number, a
- * keyword given to initget, or an empty line for Enter; "^C" cancels.
+ * keyword given to initget, or an empty line for Enter; "^C" cancels. Of the host's own commands,
+ * command runs only those that the API sends.
  */
 using System.Globalization;
 using EvvoNia.Runtime;
@@ -41,7 +42,7 @@ internal static class Funciones
         ["findfile"] = (a, x) => Buscar(a.Dibujo, Texto(x, 0)),
         ["ssget"] = (a, x) => Seleccion.Ssget(a, x),
         ["sssetfirst"] = (a, x) => { a.Dibujo.Implicito = Arg(x, 1) as PickSet; return Symbol.T; },
-        ["command"] = (a, x) => null,
+        ["command"] = (a, x) => a.Orden(x),
         ["regen"] = (a, x) => null,
         ["rtos"] = (a, x) => Rtos(a.Dibujo, x),
         ["angtos"] = (a, x) => Angtos(a.Dibujo, x),
@@ -170,6 +171,72 @@ internal static class Funciones
         foreach (var r in new[] { f, Path.Combine((string)d.Variables["DWGPREFIX"]!, f) })
             if (File.Exists(r)) return Path.GetFullPath(r);
         return null;
+    }
+
+    // --- Órdenes del anfitrión ---
+
+    /// <summary>
+    /// The host's own commands that the API sends: -RENAME _B old new, -DIMSTYLE _R name,
+    /// -LINETYPE _L name file and UCS _3 origin xpoint ypoint. Any other command or option does
+    /// nothing; command always answers nil.
+    /// </summary>
+    internal static object? Orden(Anfitrion a, string nombre, object?[] x)
+    {
+        var d = a.Dibujo;
+        switch (nombre.ToUpperInvariant(), (Arg(x, 0) as string ?? "").TrimStart('_', '.').ToUpperInvariant())
+        {
+            case ("-RENAME", "B"):
+                if (d.Registro("BLOCK", Texto(x, 1)) is { } blk && d.Registro("BLOCK", Texto(x, 2)) is null)
+                {
+                    // Los INSERT nombran su bloque: toman el nombre nuevo.
+                    foreach (var o in d.Objetos.Values.Where(o => o.Tipo == "INSERT" && blk.Nombre.Equals(o.G(2) as string, StringComparison.OrdinalIgnoreCase)).Append(blk))
+                        o.Datos[o.Datos.FindIndex(v => v is DottedPair { Car: 2 })] = Dibujo.Par(2, Texto(x, 2));
+                    d.Modificado(blk);
+                }
+                else a.Escribe("No se puede renombrar el bloque " + Texto(x, 1) + ".\n");
+                break;
+            case ("-DIMSTYLE", "R"):
+                if (d.Registro("DIMSTYLE", Texto(x, 1)) is { } estilo) d.Variables["DIMSTYLE"] = estilo.Nombre;
+                else a.Escribe("No se encuentra el estilo de cota " + Texto(x, 1) + ".\n");
+                break;
+            case ("-LINETYPE", "L"):
+                if (TipoDeLinea(d, Texto(x, 1), Texto(x, 2)) is { } tipo) d.Entmake(tipo);
+                else a.Escribe("No se encuentra el tipo de línea " + Texto(x, 1) + ".\n");
+                break;
+            case ("UCS", "3"):
+                var (o3, px, py) = (Seleccion.Punto(Arg(x, 1)), Seleccion.Punto(Arg(x, 2)), Seleccion.Punto(Arg(x, 3)));
+                var ex = Unitario([px[0] - o3[0], px[1] - o3[1], px[2] - o3[2]]);
+                double[] v = [py[0] - o3[0], py[1] - o3[1], py[2] - o3[2]];
+                var k = v[0] * ex[0] + v[1] * ex[1] + v[2] * ex[2];
+                // Y es la parte del tercer punto perpendicular a X.
+                (d.Variables["UCSORG"], d.Variables["UCSXDIR"], d.Variables["UCSYDIR"]) = (Lisp(o3), Lisp(ex), Lisp(Unitario([v[0] - k * ex[0], v[1] - k * ex[1], v[2] - k * ex[2]])));
+                break;
+        }
+        return null;
+    }
+
+    private static double[] Unitario(double[] v)
+    {
+        var l = Math.Sqrt(v[0] * v[0] + v[1] * v[1] + v[2] * v[2]);
+        return l > 0 ? [v[0] / l, v[1] / l, v[2] / l] : throw new ArgumentException("puntos alineados");
+    }
+
+    /// <summary>
+    /// The LTYPE record of a linetype in a .lin file (found as findfile finds it): its header line
+    /// "*NAME,description" and the pattern line "A,dash,..." after it; a dash is positive, a gap
+    /// negative and a dot 0. The [..] shapes of complex linetypes are left out. Null when missing.
+    /// </summary>
+    private static object?[]? TipoDeLinea(Dibujo d, string nombre, string archivo)
+    {
+        if (Buscar(d, archivo) is not string ruta) return null;
+        var lineas = File.ReadAllLines(ruta).Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith(';')).ToList();
+        int i = lineas.FindIndex(l => l.StartsWith('*') && l[1..].Split(',')[0].Trim().Equals(nombre, StringComparison.OrdinalIgnoreCase));
+        if (i < 0 || i + 1 >= lineas.Count || !lineas[i + 1].StartsWith("A,", StringComparison.OrdinalIgnoreCase)) return null;
+        var trazos = System.Text.RegularExpressions.Regex.Replace(lineas[i + 1][2..], @"\[[^\]]*\]", "").Split(',')
+            .Select(t => Numero(t.Trim())).OfType<double>().ToList();
+        return [Dibujo.Par(0, "LTYPE"), Dibujo.Par(2, lineas[i][1..].Split(',')[0].Trim()), Dibujo.Par(70, 0),
+            Dibujo.Par(3, lineas[i].Split(',', 2) is [_, var desc] ? desc.Trim() : ""), Dibujo.Par(72, 65),
+            Dibujo.Par(73, trazos.Count), Dibujo.Par(40, trazos.Sum(Math.Abs)), .. trazos.Select(t => Dibujo.Par(49, t))];
     }
 
     // --- Peticiones ---

@@ -1,7 +1,8 @@
 /*
  * The drawing database, run as a plug-in runs it: inside T_CORRER, through transactions on the
  * active document's Database, with the stand-in host holding the drawing. One test per job
- * (transactions, symbol tables, blocks with attributes, dictionaries with an Xrecord, extended
+ * (transactions, symbol tables, blocks with attributes, a block renamed, the dimension style, a
+ * linetype loaded from a .lin file, dictionaries with an Xrecord, extended
  * data, curves, offset and explode, extents and transforms, the common entity properties), then
  * the rules they rest on: nested and aborted transactions, the errors of table and dictionary
  * lookups, the grouping of extended data, the value kinds an Xrecord keeps and the class picked
@@ -180,6 +181,63 @@ public class DatosTests
             Assert.Equal([br.ObjectId], def.GetBlockReferenceIds(true, false).Cast<ObjectId>());
             tr.Commit();
         });
+    }
+
+    [Fact]
+    public void Bloque_RenombradoSeLeeConSuNombreNuevo()
+    {
+        Sesion.Nuevo();
+        Sesion.Correr(() =>
+        {
+            using (var tr = Db.TransactionManager.StartTransaction())
+            {
+                var bt = (BlockTable)tr.GetObject(Db.BlockTableId, OpenMode.ForWrite);
+                var def = new BlockTableRecord { Name = "PUERTA" };
+                bt.Add(def);
+                tr.AddNewlyCreatedDBObject(def, true);
+                def.Name = "VENTANA";
+                tr.Commit();
+            }
+            using (var tr = Db.TransactionManager.StartTransaction())
+            {
+                var bt = (BlockTable)tr.GetObject(Db.BlockTableId, OpenMode.ForRead);
+                Assert.False(bt.Has("PUERTA"));
+                Assert.Equal("VENTANA", ((BlockTableRecord)tr.GetObject(bt["VENTANA"], OpenMode.ForRead)).Name);
+            }
+        });
+    }
+
+    [Fact]
+    public void Dimstyle_SePonePorSuId()
+    {
+        Sesion.Nuevo();
+        Sesion.Correr(() =>
+        {
+            Lisp.Call("entmake", new object[] { new object[] { new DottedPair(0, "DIMSTYLE"), new DottedPair(2, "COTAS"), new DottedPair(70, 0) } });
+            using var tr = Db.TransactionManager.StartTransaction();
+            var id = ((DimStyleTable)tr.GetObject(Db.DimStyleTableId, OpenMode.ForRead))["COTAS"];
+            Db.Dimstyle = id;
+            Assert.Equal(id, Db.Dimstyle);
+        });
+    }
+
+    [Fact]
+    public void TipoDeLinea_CargadoDeUnArchivo_RepetidoODesconocidoFalla()
+    {
+        Sesion.Nuevo();
+        var lin = Path.GetTempFileName();
+        File.WriteAllText(lin, ";; tipos\n*TRAZOS,Trazos __ . __\nA,.5,-.25,0,-.25\n");
+        Sesion.Correr(() =>
+        {
+            Db.LoadLineTypeFile("trazos", lin);
+            using var tr = Db.TransactionManager.StartTransaction();
+            var lt = (LinetypeTable)tr.GetObject(Db.LinetypeTableId, OpenMode.ForRead);
+            var r = (LinetypeTableRecord)tr.GetObject(lt["TRAZOS"], OpenMode.ForRead);
+            Assert.Equal(("Trazos __ . __", 4, 1.0), (r.AsciiDescription, r.NumDashes, r.PatternLength));
+            Assert.Equal(ErrorStatus.DuplicateKey, Falla(() => Db.LoadLineTypeFile("TRAZOS", lin)));
+            Assert.Equal(ErrorStatus.InvalidInput, Falla(() => Db.LoadLineTypeFile("OTRO", lin)));
+        });
+        File.Delete(lin);
     }
 
     [Fact]

@@ -1,7 +1,8 @@
 /*
  * The editor's prompts, run as a plug-in runs them: inside T_CORRER with typed answers, through the
  * active document's Editor. One test per prompt kind (point, corner, distance, angle, integer, real,
- * string, keywords, entity, nested entity, selection, file name, cancel), then the rules they rest
+ * string, keywords, entity, nested entity, selection, file name, cancel), a command sent to the
+ * command line and the UCS, then the rules they rest
  * on: the initget bits, keyword lists with local and global names, the prompt text, the file filter
  * sent to getfiled and the selection filter lists.
  */
@@ -56,6 +57,12 @@ public class EditorTests
         });
 
     private static int Veces(string texto, string parte) => texto.Split(parte).Length - 1;
+
+    // Los puntos que T_ENVIADO recibió, en orden.
+    private static readonly List<string> enviadas = [];
+
+    [CommandMethod("T_ENVIADO")]
+    public static void Enviada() => enviadas.Add(Ed.GetPoint("P: ").Value.ToString());
 
     [Fact]
     public void Punto_ConYSinBase_Clave_EnterNone()
@@ -414,5 +421,26 @@ public class EditorTests
         Assert.Equal([ids[1]], Ids(Sesion.Correr(() => Ed.SelectAll(F(new TypedValue(62, (short)1))))));
         Assert.Equal([ids[2]], Ids(Sesion.Correr(() => Ed.SelectAll(F(new TypedValue(0, "line"), new TypedValue(8, "a"))))));
         Assert.Equal(PromptStatus.Error, Sesion.Correr(() => Ed.SelectAll(F(new TypedValue(0, "ARC")))).Status);
+    }
+
+    [Fact]
+    public void Orden_EnviadaOPorCommand_CorreConSusRespuestas()
+    {
+        Sesion.Nuevo();
+        enviadas.Clear();
+        Sesion.Correr(() =>
+        {
+            Application.DocumentManager.MdiActiveDocument.SendStringToExecute("T_ENVIADO 3,4 ", true, false, true);
+            Ed.Command("_.T_ENVIADO", new Point3d(1, 2, 0));
+        });
+        Assert.Equal(["(3,4,0)", "(1,2,0)"], enviadas);
+    }
+
+    [Fact]
+    public void Ucs_SeFijaConTresPuntosYSeLeeIgual()
+    {
+        Sesion.Nuevo();
+        var m = Matrix3d.Displacement(new Vector3d(5, 5, 0)) * Matrix3d.Rotation(Math.PI / 2, Vector3d.ZAxis, Point3d.Origin);
+        Assert.True(m.IsEqualTo(Sesion.Correr(() => { Ed.CurrentUserCoordinateSystem = m; return Ed.CurrentUserCoordinateSystem; })));
     }
 }
