@@ -204,6 +204,7 @@ internal sealed class Dibujo
             return Nuevo(base0, Tabla(tipo));
         }
         if (!Completo(d, tipo)) return null;
+        Medir(d);
         bool grafico = !NoGraficos.Contains(tipo);
         if (grafico)
         {
@@ -219,6 +220,14 @@ internal sealed class Dibujo
         var n = Nuevo(d, dueno ?? (grafico ? EspacioActual : 0));
         n.Xdatos = o.Xdatos;
         return n;
+    }
+
+    /// <summary>La medida (42) que el anfitrión calcula para una cota al crearla o cambiarla.</summary>
+    private static void Medir(List<object> d)
+    {
+        if (!"DIMENSION".Equals(d[0] is DottedPair { Cdr: string t } ? t : "", StringComparison.OrdinalIgnoreCase) || Geometria.Medida(d) is not { } m) return;
+        int i = d.FindIndex(x => x is DottedPair { Car: 42 });
+        if (i >= 0) d[i] = Par(42, m); else d.Add(Par(42, m));
     }
 
     private ulong EspacioActual => Variables["TILEMODE"] is 0 && Variables["CVPORT"] is 1 ? Papel : Modelo;
@@ -254,6 +263,7 @@ internal sealed class Dibujo
             return false;
         var copia = o.Copia();
         if (!PonerXdatos(copia, xd)) return false;
+        Medir(d);
         o.Datos = d;
         o.Xdatos = copia.Xdatos;
         Modificado(o);

@@ -38,7 +38,7 @@ internal static class Funciones
         ["getstring"] = (a, x) => Cadena(a, x),
         ["entsel"] = (a, x) => Entsel(a, x),
         ["nentselp"] = (a, x) => Nentselp(a, x),
-        ["getfiled"] = (a, x) => a.LeerLinea("\n" + Texto(x, 0) + ": ") is { Length: > 0 } f ? f : null,
+        ["getfiled"] = (a, x) => a.LeerLinea(Archivo(x)) is { Length: > 0 } f ? f : null,
         ["findfile"] = (a, x) => Buscar(a.Dibujo, Texto(x, 0)),
         ["ssget"] = (a, x) => Seleccion.Ssget(a, x),
         ["sssetfirst"] = (a, x) => { a.Dibujo.Implicito = Arg(x, 1) as PickSet; return Symbol.T; },
@@ -76,7 +76,7 @@ internal static class Funciones
         ["vlax-get"] = (a, x) => Texto(x, 1).ToUpperInvariant() switch
         {
             "AREA" => Geometria.Area(a.Dibujo.Lista(a.Dibujo.Obj(Arg(x, 0))).ToList()),
-            "VOLUME" => null,
+            "VOLUME" => Geometria.Volumen(a.Dibujo.Lista(a.Dibujo.Obj(Arg(x, 0))).ToList()),
             _ => throw new ArgumentException("propiedad desconocida: " + x[1]),
         },
         ["vlax-invoke"] = (a, x) => Invocar(a, x),
@@ -165,6 +165,11 @@ internal static class Funciones
         int modo = Arg(x, 1) as int? ?? (int)d.Variables["AUNITS"]!, prec = Arg(x, 2) as int? ?? (int)d.Variables["AUPREC"]!;
         return modo == 3 ? a.ToString("F" + prec, CultureInfo.InvariantCulture) + "r" : (a * 180 / Math.PI).ToString("F" + prec, CultureInfo.InvariantCulture);
     }
+
+    /// <summary>La pregunta de getfiled: el título, el nombre por defecto y el filtro que el diálogo tomaría de las extensiones.</summary>
+    private static string Archivo(object?[] x)
+        => "\n" + Texto(x, 0) + (Arg(x, 1) is string { Length: > 0 } defecto ? " <" + defecto + ">" : "")
+            + (Arg(x, 2) is string { Length: > 0 } ext ? " [" + string.Join(";", ext.Split(';').Select(e => "*." + e.Trim())) + "]" : "") + ": ";
 
     private static object? Buscar(Dibujo d, string f)
     {
@@ -359,7 +364,7 @@ internal static class Funciones
         if (clave is not null) return null;
         (Objeto o, double[] p)? r = l.Length == 0 ? null
             : Punto(l, null) is { } p ? Seleccion.Designar(d, d.Principales(), p) is { } o ? (o, p) : null
-            : d.Handent(l) is { } e && d.Objetos[e.Handle] is var o2 && d.EnEspacio(o2) ? (o2, Geometria.Trazo(d.Lista(o2).ToList())?[0] ?? [0, 0, 0]) : null;
+            : d.Handent(l) is { } e && d.Objetos[e.Handle] is var o2 && d.EnEspacio(o2) ? (o2, Seleccion.Trazos(d, o2).FirstOrDefault()?[0] ?? [0, 0, 0]) : null;
         if (r is null) d.Variables["ERRNO"] = l.Length == 0 ? 52 : 7;
         return r;
     }

@@ -1,9 +1,11 @@
 /*
  * Stand-in for the host drawing program (not the real one): the geometry the host computes for
  * the entities of its in-memory drawing. It answers the curve functions (points, parameters,
- * distances, closest point, derivatives, area) for lines, circles, arcs and lightweight polylines
- * of straight segments, and gives their extents and their transformed, offset and exploded
- * copies. It also builds the XY outline of an entity that window selection and picking test.
+ * distances, closest point, derivatives, area) for lines, circles, arcs and lightweight and
+ * old-style (POLYLINE) polylines of straight segments, and gives their extents and their
+ * transformed, offset and exploded copies (no transformed or offset POLYLINE). It also builds the
+ * XY outline of an entity that window selection and picking test, the area of a hatch from its
+ * straight polyline loops, the measurement of a dimension and the volume of a primitive solid.
  * What it cannot compute exactly (other entity types, polylines with bulges, entities whose
  * normal is not +Z) gives null.
  */
@@ -261,7 +263,7 @@ internal static class Geometria
     {
         if (m.Length != 16 || m[12] != 0 || m[13] != 0 || m[14] != 0 || m[15] != 1) return null;
         var c = Leer(d);
-        if (c == null) return null;
+        if (c == null || NombreTipo(d) == "POLYLINE") return null;
         double[] T(double[] p) => new[]
         {
             m[0] * p[0] + m[1] * p[1] + m[2] * p[2] + m[3],
@@ -313,7 +315,7 @@ internal static class Geometria
     internal static List<List<object>>? Desplazar(List<object> d, double dist)
     {
         var c = Leer(d);
-        if (c == null) return null;
+        if (c == null || NombreTipo(d) == "POLYLINE") return null;
         switch (c.Tipo)
         {
             case Tipo.Linea:
@@ -388,11 +390,67 @@ internal static class Geometria
         return lineas;
     }
 
-    // Área, como getArea, de círculos, arcos y polilíneas.
+    // Área, como getArea, de círculos, arcos y polilíneas; la de un sombreado por sus lazos.
     internal static double? Area(List<object> d)
     {
+        if (NombreTipo(d) == "HATCH") return AreaSombreado(d);
         var c = Leer(d);
         return c == null || c.Tipo == Tipo.Linea ? null : c.Area();
+    }
+
+    // Lazos de polilínea rectos (bit 2 de 92, vértices 10 hasta 97); un lazo dentro de un número
+    // impar de otros es una isla y resta. Un lazo de aristas o con arcos da null.
+    private static double? AreaSombreado(List<object> d)
+    {
+        var lazos = new List<List<double[]>>();
+        List<double[]>? lazo = null;
+        foreach (var e in d)
+        {
+            switch (Codigo(e))
+            {
+                case 92 when e is DottedPair p:
+                    if (((int)Num(p.Cdr) & 2) == 0) return null;
+                    lazos.Add(lazo = new());
+                    break;
+                case 97: lazo = null; break;
+                case 10 when lazo != null && e is object[] a: lazo.Add(new[] { Num(a[1]), Num(a[2]), 0 }); break;
+                case 42 when lazo != null && e is DottedPair b && Num(b.Cdr) != 0: return null;
+            }
+        }
+        return lazos.Where(l => l.Count >= 3).Sum(l => new Forma { Tipo = Tipo.Polilinea, V = l, Cerrada = true }.Area()
+            * (lazos.Count(o => o != l && o.Count >= 3 && Interior(l[0], o)) % 2 == 0 ? 1 : -1));
+    }
+
+    // La medida de una cota (grupo 42): la longitud proyectada en la rotada, la distancia entre
+    // sus puntos en la alineada, el radio y el diámetro de 15 a 10.
+    internal static double? Medida(List<object> d)
+    {
+        var (p10, p13, p14, p15) = (Punto(d, 10), Punto(d, 13), Punto(d, 14), Punto(d, 15));
+        switch ((int)Num(Valor(d, 70) ?? 0) & 7)
+        {
+            case 0 when p13 != null && p14 != null:
+                var r = Valor(d, 50) is { } a ? Num(a) : 0;
+                return Math.Abs((p14[0] - p13[0]) * Math.Cos(r) + (p14[1] - p13[1]) * Math.Sin(r));
+            case 1 when p13 != null && p14 != null: return Dist(p13, p14);
+            case 3 or 4 when p10 != null && p15 != null: return Dist(p10, p15);
+            default: return null;
+        }
+    }
+
+    // El volumen del sólido primitivo (grupo 1, medidas desde 40).
+    internal static double? Volumen(List<object> d)
+    {
+        double M(int c) => Valor(d, c) is { } v ? Num(v) : 0;
+        return (Valor(d, 1) as string)?.ToUpperInvariant() switch
+        {
+            "BOX" => M(40) * M(41) * M(42),
+            "WEDGE" => M(40) * M(41) * M(42) / 2,
+            "SPHERE" => 4 * Math.PI * Math.Pow(M(40), 3) / 3,
+            // Tronco elíptico: la cara superior es la inferior a escala k.
+            "FRUSTUM" when M(41) > 0 && M(43) / M(41) is var k => Math.PI * M(40) * M(41) * M(42) * (1 + k + k * k) / 3,
+            "TORUS" => 2 * Math.PI * Math.PI * M(40) * M(41) * M(41),
+            _ => null,
+        };
     }
 
     // Polilínea que aproxima la entidad, para seleccionar por ventana y designar.
@@ -437,6 +495,7 @@ internal static class Geometria
         var c = Leer(d);
         if (c == null) return null;
         if (c.Tipo == Tipo.Linea) return new() { c.P0, c.P1 };
+        if (c.Tipo == Tipo.Polilinea) return c.Cerrada ? c.V.Append(c.V[0]).ToList() : c.V;
         var n = c.Tipo == Tipo.Circulo ? 64 : 32;
         return Enumerable.Range(0, n + 1).Select(k => c.PuntoEn(c.A0 + (c.A1 - c.A0) * k / n)).ToList();
     }
@@ -547,6 +606,13 @@ internal static class Geometria
                     Tipo = Tipo.Polilinea, Cerrada = cerrada,
                     V = v.Select(x => new[] { x.x, x.y, elev }).ToList(),
                 };
+            }
+            case "POLYLINE":
+            {
+                // Los vértices en su propia lista, como los escribe el API; la Z de la 2D es su elevación.
+                var v = d.OfType<object[]>().Where(e => Codigo(e) == 10).Select(e => new[] { Num(e[1]), Num(e[2]), e.Length > 3 ? Num(e[3]) : 0 }).ToList();
+                if (v.Count < 2 || d.Any(e => e is DottedPair { Car: 42 } b && Num(b.Cdr) != 0)) return null;
+                return new Forma { Tipo = Tipo.Polilinea, V = v, Cerrada = Valor(d, 70) is { } fl && ((int)Num(fl) & 1) != 0 };
             }
             default: return null;
         }

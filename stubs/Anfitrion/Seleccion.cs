@@ -1,6 +1,7 @@
 /*
  * Stand-in for the host drawing program (not the real one): ssget and its filter lists, picking an
- * entity at a point, and the wildcard match of names. A filter list is ANDed; -4 pairs open and
+ * entity at a point (a block reference by the outlines of its block's entities), and the wildcard
+ * match of names. A filter list is ANDed; -4 pairs open and
  * close <AND, <OR, <XOR and <NOT groups or put a relational test ("=", "!=", "<", ">=", "*" ...)
  * before the next pair; text is matched as a case-insensitive wildcard pattern; (-3 ("APP")) asks
  * for extended data of that application.
@@ -72,8 +73,24 @@ internal static class Seleccion
 
     /// <summary>Dentro del polígono o, si cruzar, también lo que lo cruza (con cerrado false es un borde abierto).</summary>
     private static IEnumerable<Objeto> EnArea(Dibujo dib, List<double[]> poligono, bool cruzar, bool cerrado)
-        => dib.Principales().Where(o => Geometria.Trazo(dib.Lista(o).ToList()) is { } t
-            && (cerrado && Geometria.Dentro(t, poligono) || cruzar && Geometria.Cruza(t, poligono, cerrado)));
+        => dib.Principales().Where(o => Trazos(dib, o) is { Count: > 0 } t
+            && (cerrado && t.All(x => Geometria.Dentro(x, poligono)) || cruzar && t.Any(x => Geometria.Cruza(x, poligono, cerrado))));
+
+    /// <summary>
+    /// The XY outlines that selection and picking test: an INSERT's are those of its block's
+    /// entities, moved by the insert's own transform (its insertion point when the block has none).
+    /// </summary>
+    internal static List<List<double[]>> Trazos(Dibujo dib, Objeto o)
+    {
+        if (o.Tipo == "INSERT" && dib.Registro("BLOCK", o.Nombre) is { } blk)
+        {
+            var m = dib.Transformacion(o);
+            var r = dib.Contenido(blk.H).SelectMany(h => Trazos(dib, dib.Objetos[h]))
+                .Select(t => t.Select(p => Enumerable.Range(0, 3).Select(i => m[4 * i] * p[0] + m[4 * i + 1] * p[1] + m[4 * i + 2] * p[2] + m[4 * i + 3]).ToArray()).ToList()).ToList();
+            if (r.Count > 0) return r;
+        }
+        return Geometria.Trazo(dib.Lista(o).ToList()) is { } trazo ? [trazo] : [];
+    }
 
     private static bool Bloqueada(Dibujo dib, Objeto o)
         => dib.Registro("LAYER", o.G(8) as string ?? "0")?.G(70) is int f && (f & 4) != 0;
@@ -111,7 +128,7 @@ internal static class Seleccion
     internal static Objeto? Designar(Dibujo dib, IEnumerable<Objeto> candidatas, double[] p)
     {
         double tol = Convert.ToDouble(dib.Variables["PICKBOX"], CultureInfo.InvariantCulture);
-        return candidatas.Select(o => (o, d: Geometria.Trazo(dib.Lista(o).ToList()) is { } t ? Geometria.Distancia(t, p) : double.MaxValue))
+        return candidatas.Select(o => (o, d: Trazos(dib, o).Select(t => Geometria.Distancia(t, p)).DefaultIfEmpty(double.MaxValue).Min()))
             .Where(x => x.d <= tol).OrderBy(x => x.d).Select(x => x.o).FirstOrDefault();
     }
 
@@ -133,7 +150,8 @@ internal static class Seleccion
             if (x is DottedPair { Car: -4, Cdr: string op })
             {
                 var u = op.Trim().ToUpperInvariant();
-                if (u.StartsWith('<'))
+                // Solo <AND <OR <XOR <NOT abren un grupo y AND> OR> XOR> NOT> lo cierran; lo demás es una relación.
+                if (u is "<AND" or "<OR" or "<XOR" or "<NOT")
                 {
                     var g = Terminos(dib, o, f, ref i, u[1..] + ">");
                     r.Add(u[1..] switch
@@ -145,7 +163,7 @@ internal static class Seleccion
                         _ => throw new ArgumentException("filtro erróneo: " + op),
                     });
                 }
-                else if (u.EndsWith('>'))
+                else if (u is "AND>" or "OR>" or "XOR>" or "NOT>")
                     return u == fin ? r : throw new ArgumentException("filtro erróneo: " + op);
                 else rel = op.Trim();
                 continue;

@@ -3,7 +3,8 @@
  * active document's Database, with the stand-in host holding the drawing. One test per job
  * (transactions, symbol tables, blocks with attributes, a block renamed, the dimension style, a
  * linetype loaded from a .lin file, dictionaries with an Xrecord, extended
- * data, curves, offset and explode, extents and transforms, the common entity properties), then
+ * data, curves, a Polyline2d read as a curve, a hatch's area, a dimension's measurement, a solid's
+ * volume, offset and explode, extents and transforms, the common entity properties), then
  * the rules they rest on: nested and aborted transactions, the errors of table and dictionary
  * lookups, the grouping of extended data, the value kinds an Xrecord keeps and the class picked
  * for an object read from the host.
@@ -345,6 +346,69 @@ public class DatosTests
             Assert.True(p.Closed);
             Assert.Equal(8, p.GetDistanceAtParameter(p.EndParam), 9);
             Igual(new Point3d(2, 1, 0), p.GetPointAtDist(3));
+        });
+    }
+
+    [Fact]
+    public void Polilinea2d_PuntosInicialYFinalComoCurva()
+    {
+        Sesion.Nuevo();
+        Sesion.Correr(() =>
+        {
+            var v = new Point3dCollection([new Point3d(0, 0, 0), new Point3d(3, 0, 0), new Point3d(3, 4, 0)]);
+            Curve c = Abrir<Polyline2d>(Anadir(new Polyline2d(Poly2dType.SimplePoly, v, 2, false, 0, 0, null))[0]);
+            Igual(new Point3d(0, 0, 2), c.StartPoint);
+            Igual(new Point3d(3, 4, 2), c.EndPoint);
+            Assert.False(c.Closed);
+        });
+    }
+
+    [Fact]
+    public void Sombreado_AreaDeSusLazosMenosLaIsla()
+    {
+        Sesion.Nuevo();
+        Sesion.Correr(() =>
+        {
+            var id = Anadir(new Hatch())[0];
+            var h = Abrir<Hatch>(id, OpenMode.ForWrite);
+            Point2dCollection Cuadro(double a, double b) => new([new Point2d(a, a), new Point2d(b, a), new Point2d(b, b), new Point2d(a, b)]);
+            h.AppendLoop(HatchLoopTypes.External, Cuadro(0, 4), []);
+            Assert.Equal(16, Abrir<Hatch>(id).Area, 9);
+            h.AppendLoop(HatchLoopTypes.Default, Cuadro(1, 2), []);
+            Assert.Equal(15, Abrir<Hatch>(id).Area, 9);
+        });
+    }
+
+    [Fact]
+    public void Cota_MedidaDeSusPuntos()
+    {
+        Sesion.Nuevo();
+        Sesion.Correr(() =>
+        {
+            var (a, b, c) = (new Point3d(1, 1, 0), new Point3d(4, 5, 0), new Point3d(9, 0, 0));
+            var ids = Anadir(new RotatedDimension(Math.PI / 2, a, b, c, "", ObjectId.Null), new AlignedDimension(a, b, c, "", ObjectId.Null),
+                new RadialDimension(a, b, 1, "", ObjectId.Null), new DiametricDimension(a, b, 1, "", ObjectId.Null));
+            Assert.Equal([4.0, 5, 5, 5], ids.Select(id => Math.Round(Abrir<Dimension>(id).Measurement, 9)));
+            // Al mover un punto, la medida se rehace.
+            Abrir<AlignedDimension>(ids[1], OpenMode.ForWrite).XLine2Point = new Point3d(1, 3, 0);
+            Assert.Equal(2, Abrir<Dimension>(ids[1]).Measurement, 9);
+        });
+    }
+
+    [Fact]
+    public void Solido_VolumenDeSuPrimitiva()
+    {
+        Sesion.Nuevo();
+        Sesion.Correr(() =>
+        {
+            var caja = new Solid3d();
+            caja.CreateBox(1, 2, 3);
+            var tronco = new Solid3d();
+            tronco.CreateFrustum(3, 2, 1, 1);
+            var ids = Anadir(caja, tronco);
+            Assert.Equal(6, Abrir<Solid3d>(ids[0]).Volume, 9);
+            // Base elíptica 2×1 y la superior a la mitad: π·3·2·1·(1 + 1/2 + 1/4)/3.
+            Assert.Equal(Math.PI * 3.5, Abrir<Solid3d>(ids[1]).Volume, 9);
         });
     }
 

@@ -4,7 +4,7 @@
  * string, keywords, entity, nested entity, selection, file name, cancel), a command sent to the
  * command line and the UCS, then the rules they rest
  * on: the initget bits, keyword lists with local and global names, the prompt text, the file filter
- * sent to getfiled and the selection filter lists.
+ * sent to getfiled and the selection filter lists, with their relational tests.
  */
 using System.Collections;
 using System.Globalization;
@@ -224,7 +224,7 @@ public class EditorTests
     }
 
     [Fact]
-    public void Anidada_LineaDeUnBloque_RutaYMatriz()
+    public void Anidada_LineaDeUnBloque_RutaMatrizYSuTrazo()
     {
         Sesion.Nuevo();
         var (enBloque, insercion) = Sesion.Correr(() =>
@@ -249,10 +249,13 @@ public class EditorTests
         // Girada 90° y movida a (100,100): la línea va de (100,100) a (100,110).
         double[] m = [0, -1, 0, 100, 1, 0, 0, 100, 0, 0, 1, 0, 0, 0, 0, 1];
 
-        var r = Sesion.Correr(() => Ed.GetNestedEntity("Objeto: "), "100,102");
-        Assert.Equal((PromptStatus.OK, enBloque, new Point3d(100, 102, 0)), (r.Status, r.ObjectId, r.PickedPoint));
+        // Se designa por la línea del bloque, lejos del punto de inserción.
+        var r = Sesion.Correr(() => Ed.GetNestedEntity("Objeto: "), "100,108");
+        Assert.Equal((PromptStatus.OK, enBloque, new Point3d(100, 108, 0)), (r.Status, r.ObjectId, r.PickedPoint));
         Assert.Equal([insercion], r.GetContainers());
         Assert.Equal(m, r.Transform.ToArray().Select(x => Math.Round(x, 9)));
+        Assert.Equal(insercion, Sesion.Correr(() => Ed.GetEntity("Objeto: "), "100,108").ObjectId);
+        Assert.Equal([insercion], Sesion.Correr(() => Ed.SelectCrossingWindow(new Point3d(99, 105, 0), new Point3d(101, 106, 0))).Value.GetObjectIds());
 
         // Sin preguntar: no hay respuestas en cola.
         var o = new PromptNestedEntityOptions("Objeto: ") { UseNonInteractivePickPoint = true, NonInteractivePickPoint = new Point3d(100, 101, 0) };
@@ -421,6 +424,19 @@ public class EditorTests
         Assert.Equal([ids[1]], Ids(Sesion.Correr(() => Ed.SelectAll(F(new TypedValue(62, (short)1))))));
         Assert.Equal([ids[2]], Ids(Sesion.Correr(() => Ed.SelectAll(F(new TypedValue(0, "line"), new TypedValue(8, "a"))))));
         Assert.Equal(PromptStatus.Error, Sesion.Correr(() => Ed.SelectAll(F(new TypedValue(0, "ARC")))).Status);
+    }
+
+    [Fact]
+    public void Filtros_RelacionAntesDelValor_SolaOEnUnGrupo()
+    {
+        Sesion.Nuevo();
+        var ids = Crear(() => [new Circle(Point3d.Origin, Vector3d.ZAxis, 1), new Circle(new Point3d(10, 0, 0), Vector3d.ZAxis, 2)]);
+        ObjectId[] Con(params TypedValue[] t) => Ids(Sesion.Correr(() => Ed.SelectAll(new SelectionFilter(t))));
+        TypedValue R(string op) => new(-4, op);
+        var radio = new TypedValue(40, 1.5);
+        Assert.Equal([ids[1]], Con(new TypedValue(0, "CIRCLE"), R(">"), radio));
+        Assert.Equal(ids, Con(R("<>"), radio));
+        Assert.Equal([ids[0]], Con(R("<OR"), R("<="), radio, R(">="), new TypedValue(40, 3.0), R("OR>")));
     }
 
     [Fact]
