@@ -225,9 +225,14 @@ internal sealed class Dibujo
     /// <summary>La medida (42) que el anfitrión calcula para una cota al crearla o cambiarla.</summary>
     private static void Medir(List<object> d)
     {
-        if (!"DIMENSION".Equals(d[0] is DottedPair { Cdr: string t } ? t : "", StringComparison.OrdinalIgnoreCase) || Geometria.Medida(d) is not { } m) return;
-        int i = d.FindIndex(x => x is DottedPair { Car: 42 });
-        if (i >= 0) d[i] = Par(42, m); else d.Add(Par(42, m));
+        if (Geometria.Medida(d) is { } m) Poner(d, 42, m);
+    }
+
+    /// <summary>El par (c . v) en lugar del primero de ese código, o al final.</summary>
+    internal static void Poner(List<object> d, int c, object v)
+    {
+        int i = d.FindIndex(x => x is DottedPair { Car: int k } && k == c);
+        if (i >= 0) d[i] = Par(c, v); else d.Add(Par(c, v));
     }
 
     private ulong EspacioActual => Variables["TILEMODE"] is 0 && Variables["CVPORT"] is 1 ? Papel : Modelo;

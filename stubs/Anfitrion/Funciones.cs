@@ -195,7 +195,7 @@ internal static class Funciones
                 {
                     // Los INSERT nombran su bloque: toman el nombre nuevo.
                     foreach (var o in d.Objetos.Values.Where(o => o.Tipo == "INSERT" && blk.Nombre.Equals(o.G(2) as string, StringComparison.OrdinalIgnoreCase)).Append(blk))
-                        o.Datos[o.Datos.FindIndex(v => v is DottedPair { Car: 2 })] = Dibujo.Par(2, Texto(x, 2));
+                        Dibujo.Poner(o.Datos, 2, Texto(x, 2));
                     d.Modificado(blk);
                 }
                 else a.Escribe("No se puede renombrar el bloque " + Texto(x, 1) + ".\n");
@@ -209,22 +209,18 @@ internal static class Funciones
                 else a.Escribe("No se encuentra el tipo de línea " + Texto(x, 1) + ".\n");
                 break;
             case ("UCS", "3"):
-                var (o3, px, py) = (Seleccion.Punto(Arg(x, 1)), Seleccion.Punto(Arg(x, 2)), Seleccion.Punto(Arg(x, 3)));
-                var ex = Unitario([px[0] - o3[0], px[1] - o3[1], px[2] - o3[2]]);
-                double[] v = [py[0] - o3[0], py[1] - o3[1], py[2] - o3[2]];
-                var k = v[0] * ex[0] + v[1] * ex[1] + v[2] * ex[2];
+                var o3 = Seleccion.Punto(Arg(x, 1));
+                var (ex, v) = (Eje(Geometria.Resta(Seleccion.Punto(Arg(x, 2)), o3)), Geometria.Resta(Seleccion.Punto(Arg(x, 3)), o3));
                 // Y es la parte del tercer punto perpendicular a X.
-                (d.Variables["UCSORG"], d.Variables["UCSXDIR"], d.Variables["UCSYDIR"]) = (Lisp(o3), Lisp(ex), Lisp(Unitario([v[0] - k * ex[0], v[1] - k * ex[1], v[2] - k * ex[2]])));
+                (d.Variables["UCSORG"], d.Variables["UCSXDIR"], d.Variables["UCSYDIR"]) = (Lisp(o3), Lisp(ex), Lisp(Eje(Geometria.Resta(v, Geometria.Por(ex, Geometria.Escalar(v, ex))))));
                 break;
         }
         return null;
     }
 
-    private static double[] Unitario(double[] v)
-    {
-        var l = Math.Sqrt(v[0] * v[0] + v[1] * v[1] + v[2] * v[2]);
-        return l > 0 ? [v[0] / l, v[1] / l, v[2] / l] : throw new ArgumentException("puntos alineados");
-    }
+    /// <summary>Un eje del SCP: el vector unitario; sin longitud, los puntos estaban alineados.</summary>
+    private static double[] Eje(double[] v)
+        => Geometria.Unitario(v) is var u && Geometria.Escalar(u, u) > 0 ? u : throw new ArgumentException("puntos alineados");
 
     /// <summary>
     /// The LTYPE record of a linetype in a .lin file (found as findfile finds it): its header line
@@ -485,8 +481,7 @@ internal static class Funciones
             _ => throw new ArgumentException("propiedad desconocida: " + x[1]),
         };
         object v = c < 10 ? Texto(x, 2) : Seleccion.N(Arg(x, 2));
-        int i = o.Datos.FindIndex(p => p is DottedPair { Car: int k } && k == c);
-        if (i >= 0) o.Datos[i] = Dibujo.Par(c, v); else o.Datos.Add(Dibujo.Par(c, v));
+        Dibujo.Poner(o.Datos, c, v);
         d.Modificado(o);
         return null;
     }

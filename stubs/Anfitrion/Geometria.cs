@@ -264,12 +264,7 @@ internal static class Geometria
         if (m.Length != 16 || m[12] != 0 || m[13] != 0 || m[14] != 0 || m[15] != 1) return null;
         var c = Leer(d);
         if (c == null || NombreTipo(d) == "POLYLINE") return null;
-        double[] T(double[] p) => new[]
-        {
-            m[0] * p[0] + m[1] * p[1] + m[2] * p[2] + m[3],
-            m[4] * p[0] + m[5] * p[1] + m[6] * p[2] + m[7],
-            m[8] * p[0] + m[9] * p[1] + m[10] * p[2] + m[11],
-        };
+        double[] T(double[] p) => Aplicar(m, p);
         if (c.Tipo == Tipo.Linea)
             return Copia(d, false, (cod, e) => e is object[] && cod == 10 ? Pto(10, T(c.P0))
                 : e is object[] && cod == 11 ? Pto(11, T(c.P1)) : e);
@@ -310,6 +305,14 @@ internal static class Geometria
             _ => e,
         });
     }
+
+    // El punto p por la matriz afín 4x4 m (por filas).
+    internal static double[] Aplicar(double[] m, double[] p) => new[]
+    {
+        m[0] * p[0] + m[1] * p[1] + m[2] * p[2] + m[3],
+        m[4] * p[0] + m[5] * p[1] + m[6] * p[2] + m[7],
+        m[8] * p[0] + m[9] * p[1] + m[10] * p[2] + m[11],
+    };
 
     // Copias desplazadas, como Offset: a la izquierda del sentido de la curva si dist > 0.
     internal static List<List<object>>? Desplazar(List<object> d, double dist)
@@ -425,6 +428,7 @@ internal static class Geometria
     // sus puntos en la alineada, el radio y el diámetro de 15 a 10.
     internal static double? Medida(List<object> d)
     {
+        if (NombreTipo(d) != "DIMENSION") return null;
         var (p10, p13, p14, p15) = (Punto(d, 10), Punto(d, 13), Punto(d, 14), Punto(d, 15));
         switch ((int)Num(Valor(d, 70) ?? 0) & 7)
         {
@@ -715,12 +719,12 @@ internal static class Geometria
     private static object[] PtoXY(double[] p) => new object[] { 10, p[0], p[1] };
 
     private static double[] Suma(double[] a, double[] b) => new[] { a[0] + b[0], a[1] + b[1], a[2] + b[2] };
-    private static double[] Resta(double[] a, double[] b) => new[] { a[0] - b[0], a[1] - b[1], a[2] - b[2] };
-    private static double[] Por(double[] a, double k) => new[] { a[0] * k, a[1] * k, a[2] * k };
-    private static double Escalar(double[] a, double[] b) => a[0] * b[0] + a[1] * b[1] + a[2] * b[2];
+    internal static double[] Resta(double[] a, double[] b) => new[] { a[0] - b[0], a[1] - b[1], a[2] - b[2] };
+    internal static double[] Por(double[] a, double k) => new[] { a[0] * k, a[1] * k, a[2] * k };
+    internal static double Escalar(double[] a, double[] b) => a[0] * b[0] + a[1] * b[1] + a[2] * b[2];
     private static double Dist(double[] a, double[] b) => Math.Sqrt(Escalar(Resta(a, b), Resta(a, b)));
 
-    private static double[] Unitario(double[] a)
+    internal static double[] Unitario(double[] a)
     {
         var l = Math.Sqrt(Escalar(a, a));
         return l > 0 ? Por(a, 1 / l) : new double[3];

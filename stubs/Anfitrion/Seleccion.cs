@@ -86,7 +86,7 @@ internal static class Seleccion
         {
             var m = dib.Transformacion(o);
             var r = dib.Contenido(blk.H).SelectMany(h => Trazos(dib, dib.Objetos[h]))
-                .Select(t => t.Select(p => Enumerable.Range(0, 3).Select(i => m[4 * i] * p[0] + m[4 * i + 1] * p[1] + m[4 * i + 2] * p[2] + m[4 * i + 3]).ToArray()).ToList()).ToList();
+                .Select(t => t.Select(p => Geometria.Aplicar(m, p)).ToList()).ToList();
             if (r.Count > 0) return r;
         }
         return Geometria.Trazo(dib.Lista(o).ToList()) is { } trazo ? [trazo] : [];

@@ -255,7 +255,7 @@ public class EditorTests
         Assert.Equal([insercion], r.GetContainers());
         Assert.Equal(m, r.Transform.ToArray().Select(x => Math.Round(x, 9)));
         Assert.Equal(insercion, Sesion.Correr(() => Ed.GetEntity("Objeto: "), "100,108").ObjectId);
-        Assert.Equal([insercion], Sesion.Correr(() => Ed.SelectCrossingWindow(new Point3d(99, 105, 0), new Point3d(101, 106, 0))).Value.GetObjectIds());
+        Assert.Equal([insercion], Ids(Sesion.Correr(() => Ed.SelectCrossingWindow(new Point3d(99, 105, 0), new Point3d(101, 106, 0)))));
 
         // Sin preguntar: no hay respuestas en cola.
         var o = new PromptNestedEntityOptions("Objeto: ") { UseNonInteractivePickPoint = true, NonInteractivePickPoint = new Point3d(100, 101, 0) };
