@@ -65,12 +65,12 @@ public sealed class Database : DisposableWrapper
         return id;
     }
 
-    // El recíproco: qué tabla es un id. La primera vez registra todas las tablas conocidas.
+    // El recíproco: qué tabla es un id. Antes registra todas las tablas conocidas.
     internal string? TablaDe(ObjectId id)
     {
-        // The loop runs only while porId is empty; after any earlier Tabla call it is skipped, and
-        // TablaDe knows only the tables resolved so far.
-        if (porId.Count == 0)
+        // An id not yet known registers the known tables first, whichever of them Tabla resolved
+        // before; the loop costs nothing once they are all cached.
+        if (!porId.ContainsKey(id))
         {
             foreach (var t in new[] { "BLOCK", "LAYER", "STYLE", "LTYPE", "DIMSTYLE", "APPID", "VIEW", "UCS" })
             {

@@ -306,9 +306,9 @@ public sealed class BlockTableRecord : SymbolTableRecord, IEnumerable
     public IEnumerator GetEnumerator() => Contenido().ToList().GetEnumerator();
 
     /// <summary>
-    /// Passes the current Name as the old name to the rename command.
+    /// Passes the current Name as the old name to the rename command, then reloads the new name.
     /// </summary>
-    private protected override void Renombrar(string n) => L.Call("command", "_.-RENAME", "_B", Name, n);
+    private protected override void Renombrar(string n) { L.Call("command", "_.-RENAME", "_B", Name, n); Recargar(); }
 
     internal override void Crear()
     {

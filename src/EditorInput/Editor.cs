@@ -527,11 +527,13 @@ public sealed class Editor
         }
         set
         {
-            // Sets the UCS through the UCS command with a 3-point frame.
-            var origen = Point3d.Origin.TransformBy(value);
-            // Vectors ignore the translation part of the matrix. So a shift by (5,5,0) sends the
-            // UCS command the points (5,5,0), (6,5,0) and (5,6,0).
-            Command("_.UCS", "_3", origen, origen + Vector3d.XAxis.TransformBy(value), origen + Vector3d.YAxis.TransformBy(value));
+            // Sets the UCS through the UCS command with a 3-point frame, whose points the command
+            // reads in the current UCS: the new frame is taken into it first.
+            var enUcs = CurrentUserCoordinateSystem.Inverse() * value;
+            var origen = Point3d.Origin.TransformBy(enUcs);
+            // Vectors ignore the translation part of the matrix. So from the world UCS a shift by
+            // (5,5,0) sends the UCS command the points (5,5,0), (6,5,0) and (5,6,0).
+            Command("_.UCS", "_3", origen, origen + Vector3d.XAxis.TransformBy(enUcs), origen + Vector3d.YAxis.TransformBy(enUcs));
         }
     }
 }

@@ -182,8 +182,8 @@ internal static class Funciones
 
     /// <summary>
     /// The host's own commands that the API sends: -RENAME _B old new, -DIMSTYLE _R name,
-    /// -LINETYPE _L name file and UCS _3 origin xpoint ypoint. Any other command or option does
-    /// nothing; command always answers nil.
+    /// -LINETYPE _L name file and UCS _3 origin xpoint ypoint (in the current UCS). Any other
+    /// command or option does nothing; command always answers nil.
     /// </summary>
     internal static object? Orden(Anfitrion a, string nombre, object?[] x)
     {
@@ -209,8 +209,12 @@ internal static class Funciones
                 else a.Escribe("No se encuentra el tipo de línea " + Texto(x, 1) + ".\n");
                 break;
             case ("UCS", "3"):
-                var o3 = Seleccion.Punto(Arg(x, 1));
-                var (ex, v) = (Eje(Geometria.Resta(Seleccion.Punto(Arg(x, 2)), o3)), Geometria.Resta(Seleccion.Punto(Arg(x, 3)), o3));
+                // Como en la orden real, los puntos están en el SCP actual: se pasan a universales.
+                var (so, sx, sy) = (Seleccion.Punto(d.Variables["UCSORG"]), Seleccion.Punto(d.Variables["UCSXDIR"]), Seleccion.Punto(d.Variables["UCSYDIR"]));
+                double[] sz = [sx[1] * sy[2] - sx[2] * sy[1], sx[2] * sy[0] - sx[0] * sy[2], sx[0] * sy[1] - sx[1] * sy[0]];
+                double[] W(int i) => Geometria.Aplicar([sx[0], sy[0], sz[0], so[0], sx[1], sy[1], sz[1], so[1], sx[2], sy[2], sz[2], so[2]], Seleccion.Punto(Arg(x, i)));
+                var o3 = W(1);
+                var (ex, v) = (Eje(Geometria.Resta(W(2), o3)), Geometria.Resta(W(3), o3));
                 // Y es la parte del tercer punto perpendicular a X.
                 (d.Variables["UCSORG"], d.Variables["UCSXDIR"], d.Variables["UCSYDIR"]) = (Lisp(o3), Lisp(ex), Lisp(Eje(Geometria.Resta(v, Geometria.Por(ex, Geometria.Escalar(v, ex))))));
                 break;

@@ -115,6 +115,12 @@ public class DatosTests
         Sesion.Correr(() =>
         {
             using var tr = Db.TransactionManager.StartTransaction();
+            // Como al empezar la sesión, la base aún no conoce sus tablas: leída la de bloques, la
+            // de capas se reconoce por el dueño de una capa.
+            foreach (var f in new[] { "tablas", "porId" })
+                ((System.Collections.IDictionary)typeof(Database).GetField(f, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(Db)!).Clear();
+            _ = Db.BlockTableId;
+            Assert.IsType<LayerTable>(tr.GetObject(Abrir<LayerTableRecord>(Db.Clayer).OwnerId, OpenMode.ForRead));
             var lt = (LayerTable)tr.GetObject(Db.LayerTableId, OpenMode.ForRead);
             var capa = new LayerTableRecord { Name = "Muros", Color = Color.FromColorIndex(ColorMethod.ByAci, 1), IsLocked = true };
             Assert.Equal(ErrorStatus.NotOpenForWrite, Falla(() => lt.Add(capa)));
@@ -197,6 +203,7 @@ public class DatosTests
                 bt.Add(def);
                 tr.AddNewlyCreatedDBObject(def, true);
                 def.Name = "VENTANA";
+                Assert.Equal("VENTANA", def.Name);
                 tr.Commit();
             }
             using (var tr = Db.TransactionManager.StartTransaction())

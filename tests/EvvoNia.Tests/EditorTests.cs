@@ -458,5 +458,8 @@ public class EditorTests
         Sesion.Nuevo();
         var m = Matrix3d.Displacement(new Vector3d(5, 5, 0)) * Matrix3d.Rotation(Math.PI / 2, Vector3d.ZAxis, Point3d.Origin);
         Assert.True(m.IsEqualTo(Sesion.Correr(() => { Ed.CurrentUserCoordinateSystem = m; return Ed.CurrentUserCoordinateSystem; })));
+        // Desde un SCP que no es el universal, el nuevo se fija igual.
+        var n = Matrix3d.Displacement(new Vector3d(1, 2, 3)) * Matrix3d.Rotation(Math.PI / 2, Vector3d.XAxis, Point3d.Origin);
+        Assert.True(n.IsEqualTo(Sesion.Correr(() => { Ed.CurrentUserCoordinateSystem = n; return Ed.CurrentUserCoordinateSystem; })));
     }
 }
