@@ -65,10 +65,11 @@ namespace EvvoNia.DatabaseServices
 		// --------------------------------------------------------------
 		internal static Type TipoDeDxf(string dxf, IReadOnlyList<object> d)
 		{
-			// The table lookup ignores case. Afinar runs on the upper-cased name and, when it
-			// finds a refinement, overrides the table. With neither, an empty name or DICTIONARY
-			// gives ObjetoDesconocido and anything else gives Desconocida.
-			var t = Tipos.FirstOrDefault(x => x.dxf.Equals(dxf, StringComparison.OrdinalIgnoreCase)).type;
+			// The table lookup ignores case and skips the abstract classes' empty keys. Afinar runs
+			// on the upper-cased name and, when it finds a refinement, overrides the table. With
+			// neither, an empty name or DICTIONARY gives ObjetoDesconocido and anything else gives
+			// Desconocida.
+			var t = Tipos.FirstOrDefault(x => x.dxf.Length > 0 && x.dxf.Equals(dxf, StringComparison.OrdinalIgnoreCase)).type;
 			return Afinar(dxf.ToUpperInvariant(), d) ?? t ?? (dxf.Length <= 0 || dxf.Equals("DICTIONARY", StringComparison.OrdinalIgnoreCase) ? typeof(ObjetoDesconocido) : typeof(Desconocida));
 		}
 		private static void AfinarTipo(string dxf, IReadOnlyList<object> d, ref Type? t)

@@ -61,7 +61,11 @@ public readonly struct Scale3d : IEquatable<Scale3d>
 
   public bool Equals(Scale3d other) => this == other;
   public override bool Equals(object? obj) => obj is Scale3d o && this == o;
-  public override int GetHashCode() => HashCode.Combine(X, Y, Z);
+  /// <summary>
+  /// Equality allows the tolerance, so values that compare equal may differ in every component:
+  /// none can feed the hash, and all values hash alike.
+  /// </summary>
+  public override int GetHashCode() => 0;
   public override string ToString() => Geo.Texto(CultureInfo.InvariantCulture, null, X, Y, Z);
 }
 
@@ -92,7 +96,8 @@ public readonly struct Scale2d : IEquatable<Scale2d>
 
   public bool Equals(Scale2d other) => this == other;
   public override bool Equals(object? obj) => obj is Scale2d o && this == o;
-  public override int GetHashCode() => HashCode.Combine(X, Y);
+  /// <summary>As in Scale3d, equality allows the tolerance and all values hash alike.</summary>
+  public override int GetHashCode() => 0;
   public override string ToString() => Geo.Texto(CultureInfo.InvariantCulture, null, X, Y);
 }
 

@@ -349,10 +349,10 @@ public readonly struct Matrix3d : IEquatable<Matrix3d>
   public bool Equals(Matrix3d other) => this == other;
   public override bool Equals(object? obj) => obj is Matrix3d o && this == o;
   /// <summary>
-  /// Hashes the elements through A, so a default matrix and an explicit identity hash alike.
+  /// Equality allows the tolerance, so values that compare equal may differ in every component:
+  /// none can feed the hash, and all values hash alike.
   /// </summary>
-  public override int GetHashCode()
-    => A.Aggregate(0, (h, v) => HashCode.Combine(h, v));
+  public override int GetHashCode() => 0;
 }
 
 /// <summary>Transformación afín del plano 2D (2×2 + traslación).</summary>
@@ -460,5 +460,6 @@ public readonly struct Matrix2d : IEquatable<Matrix2d>
 
   public bool Equals(Matrix2d other) => this == other;
   public override bool Equals(object? obj) => obj is Matrix2d o && this == o;
-  public override int GetHashCode() => A.Aggregate(0, (h, v) => HashCode.Combine(h, v));
+  /// <summary>As in Matrix3d, equality allows the tolerance and all values hash alike.</summary>
+  public override int GetHashCode() => 0;
 }

@@ -92,7 +92,11 @@ public readonly struct Point3d : IEquatable<Point3d>
 
   public bool Equals(Point3d other) => this == other;
   public override bool Equals(object? obj) => obj is Point3d o && this == o;
-  public override int GetHashCode() => HashCode.Combine(X, Y, Z);
+  /// <summary>
+  /// Equality allows the tolerance, so values that compare equal may differ in every component:
+  /// none can feed the hash, and all values hash alike.
+  /// </summary>
+  public override int GetHashCode() => 0;
   public override string ToString() => Geo.Texto(CultureInfo.InvariantCulture, null, X, Y, Z);
 }
 
@@ -201,7 +205,8 @@ public readonly struct Point2d : IEquatable<Point2d>
 
   public bool Equals(Point2d other) => this == other;
   public override bool Equals(object? obj) => obj is Point2d o && this == o;
-  public override int GetHashCode() => HashCode.Combine(X, Y);
+  /// <summary>As in Point3d, equality allows the tolerance and all values hash alike.</summary>
+  public override int GetHashCode() => 0;
   public override string ToString() => Geo.Texto(CultureInfo.InvariantCulture, null, X, Y);
 }
 

@@ -321,8 +321,8 @@ public static class Puente
 			foreach (var f in m.GetCustomAttributes<LispFunctionAttribute>())
 			{
 				// Accepted shapes are no parameters, or exactly one parameter of type object[] or
-				// ResultBuffer, and not generic.
-				if (parametros.Length > 0 && (parametros.Length != 1 || (parametros[0].ParameterType != typeof(object[]) && parametros[0].ParameterType != typeof(DatabaseServices.ResultBuffer))) || m.IsGenericMethodDefinition)
+				// ResultBuffer, not generic, and as for commands no instance method on an abstract type.
+				if (parametros.Length > 0 && (parametros.Length != 1 || (parametros[0].ParameterType != typeof(object[]) && parametros[0].ParameterType != typeof(DatabaseServices.ResultBuffer))) || m.IsGenericMethodDefinition || !m.IsStatic && m.DeclaringType!.IsAbstract)
 				{
 					avisos.Add($"{m.DeclaringType}.{m.Name}: LispFunction");
 					continue;
