@@ -254,6 +254,8 @@ namespace EvvoNia.DatabaseServices
 			// Drops the codes that tie data to one database object (-1 name, 5 handle, 102 groups,
 			// 330 and 360 owners). The fresh instance has a null id, so it is a new object.
 			c.datos = datos.Where(x => x is not DottedPair p || p.Car is not int cod || cod switch { -1 or 5 or 102 or 330 or 360 => false, _ => true }).ToList();
+			// A transform still waiting for the original's first AppendEntity waits for the copy's.
+			c.pendiente = pendiente;
 			return c;
 		}
 		public override string ToString() => GetType().FullName ?? GetType().Name;
@@ -331,7 +333,7 @@ namespace EvvoNia.DatabaseServices
 		{
 			// Objects in the database are re-read from the host with a filter for this
 			// application; new objects use the local list.
-			var a = id.IsNull ? datos : L.Lista(L.Call("entget", id.Lisp(), new object[] { applicationName })).ToList();
+			var a = id.IsNull ? datos : L.Lista(L.Call("entget", id.Lisp(), new object[] { L.Literal(applicationName) })).ToList();
 			var ruta = a.FirstOrDefault(x => x is object[] { Length: > 0 } g && g[0] is -3) as object[];
 			if (ruta == null)
 				return null;

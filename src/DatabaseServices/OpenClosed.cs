@@ -341,5 +341,10 @@ namespace EvvoNia.DatabaseServices
         /// of spread items.
         /// </summary>
         internal static object? Entmake(params object?[] lista) => Call("entmake", new object?[] { lista });
+        /// <summary>
+        /// A name as a wildcard pattern (ssget filters, entget applications) that matches only
+        /// itself: each wildcard character goes behind a back quote.
+        /// </summary>
+        internal static string Literal(string nombre) => System.Text.RegularExpressions.Regex.Replace(nombre, @"[#@.*?~\[\]`,]", "`$0");
     }
 }

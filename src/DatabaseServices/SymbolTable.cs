@@ -296,7 +296,7 @@ public sealed class BlockTableRecord : SymbolTableRecord, IEnumerable
         // Selects every INSERT in the drawing whose block name equals this record's name; if
         // nothing is selected, the result is an empty collection.
         var ss = L.Call("ssget", "_X",
-            new object[] { new DottedPair(0, "INSERT"), new DottedPair(2, Name) }) as PickSet;
+            new object[] { new DottedPair(0, "INSERT"), new DottedPair(2, L.Literal(Name)) }) as PickSet;
         var ids = ss?.Entities.Select(x => ObjectId.De(x.Handle)) ?? Array.Empty<ObjectId>();
         return new ObjectIdCollection(ids.ToArray());
     }

@@ -72,7 +72,7 @@ public sealed class LayerTableRecord : SymbolTableRecord
     /// Checks again on every read: true when a drawing-wide selection of entities on this layer
     /// finds anything.
     /// </summary>
-    public bool IsUsed => L.Call("ssget", "_X", new object[] { new DottedPair(8, Name) }) != null;
+    public bool IsUsed => L.Call("ssget", "_X", new object[] { new DottedPair(8, L.Literal(Name)) }) != null;
 
     /// <summary>Objeto <c>LTYPE</c> de la capa.</summary>
     public ObjectId LinetypeObjectId

@@ -162,7 +162,8 @@ public class DatosTests
         {
             using var tr = Db.TransactionManager.StartTransaction();
             var bt = (BlockTable)tr.GetObject(Db.BlockTableId, OpenMode.ForWrite);
-            var def = new BlockTableRecord { Name = "PUERTA", Origin = new Point3d(1, 0, 0) };
+            // El nombre lleva un comodín de ssget: solo se casa consigo mismo.
+            var def = new BlockTableRecord { Name = "PUERTA#1", Origin = new Point3d(1, 0, 0) };
             var defId = bt.Add(def);
             tr.AddNewlyCreatedDBObject(def, true);
             def.AppendEntity(new Line(new Point3d(1, 0, 0), new Point3d(2, 0, 0)));
@@ -296,19 +297,19 @@ public class DatosTests
         {
             using var tr = Db.TransactionManager.StartTransaction();
             var apps = (RegAppTable)tr.GetObject(Db.RegAppTableId, OpenMode.ForWrite);
-            foreach (var n in new[] { "APP1", "APP2" }) apps.Add(new RegAppTableRecord { Name = n });
+            foreach (var n in new[] { "APP1", "APP#2" }) apps.Add(new RegAppTableRecord { Name = n });
             var l = Abrir<Line>(Anadir(new Line(Point3d.Origin, new Point3d(1, 0, 0)))[0], OpenMode.ForWrite);
 
             var xd = new ResultBuffer(new TypedValue(1001, "APP1"), new TypedValue(1000, "x"), new TypedValue(1010, new Point3d(1, 2, 3)),
-                new TypedValue(1001, "APP2"), new TypedValue(1070, (short)5));
+                new TypedValue(1001, "APP#2"), new TypedValue(1070, (short)5));
             l.XData = xd;
             Assert.Equal(xd.AsArray(), Abrir<Line>(l.ObjectId).XData!.AsArray());
-            Assert.Equal([new TypedValue(1001, "APP2"), new TypedValue(1070, (short)5)], l.GetXDataForApplication("app2")!);
+            Assert.Equal([new TypedValue(1001, "APP#2"), new TypedValue(1070, (short)5)], l.GetXDataForApplication("app#2")!);
             Assert.Null(l.GetXDataForApplication("OTRA"));
             // Un valor antes de 1001 no tiene aplicación.
             Assert.Equal(ErrorStatus.InvalidInput, Falla(() => l.XData = new ResultBuffer(new TypedValue(1000, "x"))));
-            l.XData = new ResultBuffer(new TypedValue(1001, "APP2"), new TypedValue(1000, "y"));
-            Assert.Equal(new TypedValue(1000, "y"), Abrir<Line>(l.ObjectId).GetXDataForApplication("APP2")!.AsArray()[1]);
+            l.XData = new ResultBuffer(new TypedValue(1001, "APP#2"), new TypedValue(1000, "y"));
+            Assert.Equal(new TypedValue(1000, "y"), Abrir<Line>(l.ObjectId).GetXDataForApplication("APP#2")!.AsArray()[1]);
 
             Assert.True(l.ExtensionDictionary.IsNull);
             l.CreateExtensionDictionary();
@@ -453,8 +454,12 @@ public class DatosTests
             var nueva = new Line(new Point3d(1, 0, 0), new Point3d(2, 0, 0));
             nueva.TransformBy(mover);
             nueva.TransformBy(giro);
+            var gemela = (Line)nueva.Clone();
             var l = Abrir<Line>(Anadir(nueva)[0], OpenMode.ForWrite);
             Igual(new Point3d(0, 2, 0), l.StartPoint);
+            // Su copia lleva también lo pendiente.
+            Anadir(gemela);
+            Igual(new Point3d(0, 2, 0), gemela.StartPoint);
             Igual(new Point3d(0, 3, 0), l.EndPoint);
             // La copia transformada no mueve la original.
             var copia = (Line)l.GetTransformedCopy(mover);
