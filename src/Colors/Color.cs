@@ -6,7 +6,6 @@
  * Equality compares all five fields, and Transparency is a separate alpha value.
  */
 using System.Globalization;
-using EvvoNia.Geometry;
 
 namespace EvvoNia.Colors;
 
@@ -38,12 +37,12 @@ public sealed class Color : IEquatable<Color>
     // De un índice (0 ByBlock, 256 ByLayer, si no ACI) o de un rgb24 entero.
     internal static Color De(int indice, int? rgb) =>
         rgb is { } c
-            ? new Color(EvvoNia.Colors.ColorMethod.ByColor, (short)Math.Abs(indice),
+            ? new Color(ColorMethod.ByColor, (short)Math.Abs(indice),
                    (byte)(c >> 16), (byte)(c >> 8), (byte)c)
         : indice switch
         {
-            0 => FromColorIndex(EvvoNia.Colors.ColorMethod.ByBlock, 0),
-            256 => FromColorIndex(EvvoNia.Colors.ColorMethod.ByLayer, 256),
+            0 => FromColorIndex(ColorMethod.ByBlock, 0),
+            256 => FromColorIndex(ColorMethod.ByLayer, 256),
             _ => Aci((short)Math.Abs(indice)),
         };
 
@@ -111,8 +110,8 @@ public sealed class Color : IEquatable<Color>
         // entry.
         if (i >= 250)
         {
-            var g = (byte)new[] { 51, 91, 132, 173, 214, 255 }[Math.Min(i - 250, 5)];
-            return (g, g, g);
+            var gris = (byte)new[] { 51, 91, 132, 173, 214, 255 }[Math.Min(i - 250, 5)];
+            return (gris, gris, gris);
         }
         // Matiz en pasos de 15º y las luminosidades de cada franja de la rueda de la paleta.
         double h = (i / 10 - 1) * 15d;
@@ -123,7 +122,7 @@ public sealed class Color : IEquatable<Color>
         double l = new[] { 1.0, 1.0, .65, .65, .5, .5, .3, .3, .15, .15 }[s];
         double c = (s % 2 == 0 ? 1d : .5d) * l;
         double x = c * (1d - Math.Abs(h / 60d % 2d - 1d));
-        var (r, g2, b2) = (h / 60d) switch
+        var (r, g, b) = (h / 60d) switch
         {
             < 1 => (c, x, 0d),
             < 2 => (x, c, 0d),
@@ -134,7 +133,7 @@ public sealed class Color : IEquatable<Color>
         };
         // Adding m lifts every channel so that the brightest one equals l.
         double m = l - c;
-        return ((byte)Math.Round((r + m) * 255), (byte)Math.Round((g2 + m) * 255), (byte)Math.Round((b2 + m) * 255));
+        return ((byte)Math.Round((r + m) * 255), (byte)Math.Round((g + m) * 255), (byte)Math.Round((b + m) * 255));
     }
 
     // El índice de la paleta (1-255) más cercano en distancia RGB euclídea.

@@ -239,7 +239,7 @@ public readonly struct Matrix3d : IEquatable<Matrix3d>
   public Matrix3d Inverse()
   {
     // A singular matrix throws instead of returning a value.
-    double[]? inv = Gauss(A, out _) ?? throw new InvalidOperationException("Matriz singular.");
+    double[] inv = Gauss(A, out _) ?? throw new InvalidOperationException("Matriz singular.");
     return new Matrix3d(inv, false);
   }
 

@@ -101,8 +101,7 @@ public sealed class Plane : PlanarEntity
     x = xAxis.GetNormal();
     // The normal follows xAxis×yAxis, and y is rebuilt as n×x, so the frame stays orthonormal even
     // when yAxis is not perpendicular to xAxis. The three-point form uses p2−p1 as X.
-    Vector3d z = xAxis.CrossProduct(yAxis);
-    n = z.GetNormal();
+    n = xAxis.CrossProduct(yAxis).GetNormal();
     y = n.CrossProduct(x);
   }
 

@@ -8,7 +8,6 @@
 namespace EvvoNia.Geometry;
 
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;

@@ -97,7 +97,7 @@ public abstract class LinearEntity3d : Curve3d
         if (t1 < Lo - tol || t1 > Hi + tol || t2 < other.Lo - tol || t2 > other.Hi + tol) return null;
         var p1 = EvaluatePoint(t1);
         var p2 = other.EvaluatePoint(t2);
-        if (!(p1.IsEqualTo(p2))) return null;            // alabeadas: sin intersección
+        if (!p1.IsEqualTo(p2)) return null;            // alabeadas: sin intersección
         return new[] { p1 };
     }
 }
