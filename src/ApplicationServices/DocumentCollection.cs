@@ -18,7 +18,7 @@ public static class Application
     public static object? GetSystemVariable(string name) => Core.Application.GetSystemVariable(name);
     public static void SetSystemVariable(string name, object value) => Core.Application.SetSystemVariable(name, value);
     public static void ShowAlertDialog(string message) => Core.Application.ShowAlertDialog(message);
-    public static EvvoNia.Windows.Window? MainWindow => Core.Application.MainWindow;
+    public static Windows.Window? MainWindow => Core.Application.MainWindow;
     public static Version? Version => Core.Application.Version;
 }
 

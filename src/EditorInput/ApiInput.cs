@@ -216,14 +216,12 @@ public sealed class PromptIntegerOptions : PromptNumericalOptions
         // PromptOptions, then sets the message and keywords from the combined text and the global
         // keywords; the limits are assigned only after that call.
         SetMessageAndKeywords(messageAndKeywords, globalKeywords);
-        var lower = lowerLimit;
-        var upper = upperLimit;
 
         // The limits are stored exactly as passed. The single-message constructor keeps the
         // defaults int.MinValue and int.MaxValue, so every int value lies within range unless this
         // constructor or the setters narrow it.
-        LowerLimit = lower;
-        UpperLimit = upper;
+        LowerLimit = lowerLimit;
+        UpperLimit = upperLimit;
     }
 
     /// <summary>

@@ -28,14 +28,11 @@ public class PromptResult
     /// <param name="stringResult">The value associated by keywords.</param>
     internal PromptResult(PromptStatus status, string? stringResult = null)
     {
-        var state = status;
+        Status = status;
         // A missing keyword text becomes "", so StringResult is never null and callers can test
-        // its Length without a null check.
-        var text = stringResult ?? "";
-
-        Status = state;
-        // ToString shows both properties; for status OK with no text it gives "(OK,)".
-        StringResult = text;
+        // its Length without a null check. ToString shows both properties; for status OK with no
+        // text it gives "(OK,)".
+        StringResult = stringResult ?? "";
     }
 
     /// <summary>
@@ -131,12 +128,10 @@ public class PromptEntityResult : PromptResult
     internal PromptEntityResult
         (PromptStatus s, ObjectId id = default, Point3d p = default, string? texto = null) : base(s, texto)
     {
-        var objectId = id;
-        var point = p;
         // Callers that pass only a status leave ObjectId and PickedPoint at the default values of
         // their types, because the optional parameters use default.
-        ObjectId = objectId;
-        PickedPoint = point;
+        ObjectId = id;
+        PickedPoint = p;
     }
 
     /// <summary>
@@ -175,13 +170,10 @@ public sealed class PromptNestedEntityResult : PromptEntityResult
             string? texto = null
         ) : base(s, id, p, texto)
     {
-        var matrix = m;
+        Transform = m;
         // A null container list becomes an empty array, so GetContainers always returns an array,
         // which is empty when no containing blocks were given.
-        var containers = c ?? Array.Empty<ObjectId>();
-
-        Transform = matrix;
-        contenedores = containers;
+        contenedores = c ?? Array.Empty<ObjectId>();
     }
 
     /// <summary>
@@ -214,13 +206,10 @@ public sealed class PromptSelectionResult
     /// <param name="v">Entity selection set.</param>
     internal PromptSelectionResult (PromptStatus s, SelectionSet v)
     {
-        var state = s;
-        var selection = v;
-
         // This class does not derive from PromptResult, so it carries only Status and Value and
         // has no StringResult; the set is stored as passed.
-        Status = state;
-        Value = selection;
+        Status = s;
+        Value = v;
     }
 
     /// <summary>
@@ -267,12 +256,9 @@ public sealed class SelectedObject
     {
         // Any method and marker given here are kept as they are, whereas SelectionSet always
         // builds its items with NonGraphical and a zero marker.
-        var objectId = id;
-        var selectionMethod = method;
-        var marker = gsMarker;
-        ObjectId = objectId;
-        SelectionMethod = selectionMethod;
-        GraphicsSystemMarker = marker;
+        ObjectId = id;
+        SelectionMethod = method;
+        GraphicsSystemMarker = gsMarker;
     }
 
     /// <summary>

@@ -7,6 +7,7 @@
  * creates one cached instance per declaring type for instance methods, and decodes arguments and
  * encodes results with Codec.
  */
+using System.ComponentModel;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Runtime.Loader;
@@ -133,7 +134,7 @@ public abstract class DisposableWrapper : IDisposable
 /// peticiones JSON por un puntero anclado y aquí se cargan ensamblados
 /// gestionados, se registran y se invocan los miembros encontrados.
 /// </summary>
-[global::System.ComponentModel.EditorBrowsable(global::System.ComponentModel.EditorBrowsableState.Never)]
+[EditorBrowsable(EditorBrowsableState.Never)]
 public static class Puente
 {
 	/// <summary>Una entrada del registro: un método y cómo llegó hasta él.</summary>
@@ -303,7 +304,7 @@ public static class Puente
 			var parametros = m.GetParameters();
 
 			// A method may carry several attributes; each adds its own entry and id.
-			foreach (var c2 in m.GetCustomAttributes<CommandMethodAttribute>())
+			foreach (var comando in m.GetCustomAttributes<CommandMethodAttribute>())
 			{
 				// Rejected: any parameters, generic definitions, or instance methods on abstract
 				// types, which Invocar couldn't instantiate.
@@ -314,8 +315,8 @@ public static class Puente
 				}
 
 				// The id is read before Add, so it equals the new entry's index.
-				comandos.Add(new JsonObject { ["n"] = c2.GlobalName.ToUpperInvariant(), ["id"] = entradas.Count, ["f"] = (int)c2.Flags });
-				entradas.Add(new(m, true, c2.Flags));
+				comandos.Add(new JsonObject { ["n"] = comando.GlobalName.ToUpperInvariant(), ["id"] = entradas.Count, ["f"] = (int)comando.Flags });
+				entradas.Add(new(m, true, comando.Flags));
 			}
 
 			foreach (var f in m.GetCustomAttributes<LispFunctionAttribute>())
@@ -464,7 +465,7 @@ internal static class Codec
 		JsonArray a => a.Select(Leer).ToArray(),
 		JsonObject { } o when o.TryGetPropertyValue("r", out var r) => r?.GetValue<double>() ?? double.NaN,
 		JsonObject { } o when o["s"] is { } s => new Symbol(s.GetValue<string>()),
-		JsonObject { } o when o["d"] is JsonArray d => new DottedPair(Leer(d[0]), Leer(d[1]))!,
+		JsonObject { } o when o["d"] is JsonArray d => new DottedPair(Leer(d[0]), Leer(d[1])),
 		JsonObject { } o when o["e"] is { } h => new EntityName(h.GetValue<ulong>()),
 		JsonObject { } o when o["ss"] is JsonArray ss => new PickSet(new System.Collections.ObjectModel.ReadOnlyCollection<EntityName>(ss.Select(h => new EntityName(h!.GetValue<ulong>())).ToList())),
 		JsonObject { } o when o["o"] is { } id => new LispObject(id.GetValue<long>(), o["t"]?.GetValue<string>() ?? ""),
