@@ -30,7 +30,7 @@ namespace EvvoNia.DatabaseServices
 		/// An end angle below the start wraps by a full turn: start 6.109 and end 0.175 give d =
 		/// -5.934 + 6.283 = 0.349, about 20 degrees.
 		/// </summary>
-		public double TotalAngle { get { double d = EndAngle - StartAngle; return d < 0 ? d + Math.Tau : EndAngle - StartAngle; } }
+		public double TotalAngle { get { double d = EndAngle - StartAngle; return d < 0 ? d + Math.Tau : d; } }
 		public double Length => Radius * TotalAngle;
 		public Vector3d Normal { get => V(210, Vector3d.ZAxis); set => Poner(210, value); }
 		public double Thickness { get => R(39); set => Poner(39, value); }

@@ -76,7 +76,7 @@ public class BlockReference : Entity
     public ObjectId DynamicBlockTableRecord => BlockTableRecord;
 
     /// <summary>
-    ///     Gets an AttributeCollection containing all of the AttributeReference objectst associated with the block
+    ///     Gets an AttributeCollection containing all of the AttributeReference objects associated with the block
     ///     reference.
     /// </summary>
     public AttributeCollection AttributeCollection => new(this);

@@ -8,7 +8,6 @@
  */
 using EvvoNia.Geometry;
 using EvvoNia.Runtime;
-using System.Collections.Immutable;
 
 
 namespace EvvoNia.DatabaseServices;

@@ -59,12 +59,11 @@ public class Ellipse : Curve
     {
         get
         {
-            Geometry.Vector3d eesN = Normal;
             // Normal × MajorAxis is perpendicular to both vectors. With normal Z, major axis
             // (2,0,0) and ratio 0.5 it is (0,2,0), which normalised and scaled by the minor radius
             // 2·0.5 = 1 gives (0,1,0).
-            Geometry.Vector3d eesP = eesN.CrossProduct(MajorAxis);
-            return eesP.GetNormal() * MinorRadius;
+            Geometry.Vector3d perpendicular = Normal.CrossProduct(MajorAxis);
+            return perpendicular.GetNormal() * MinorRadius;
         }
     }
 

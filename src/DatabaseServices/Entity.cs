@@ -77,7 +77,7 @@ public abstract class Entity : DBObject
         get => R(48, 1.0);
         set => Poner(48, value);
     }
-    public LineWeight LineWeight { get => (LineWeight)I(370, -1); set => Poner(370, (int)value); }
+    public LineWeight LineWeight { get => (LineWeight)I(370, (int)LineWeight.ByLayer); set => Poner(370, (int)value); }
     // Grupo DXF 60:
     // 0: Visible
     // 1: Oculto

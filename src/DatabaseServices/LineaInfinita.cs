@@ -35,11 +35,7 @@ public abstract class LineaInfinita : Curve
     }
     public Geometry.Vector3d UnitDir
     {
-        get
-        {
-            Geometry.Vector3d d = V(11, Geometry.Vector3d.XAxis);
-            return d.GetNormal();
-        }
+        get => V(11, Geometry.Vector3d.XAxis).GetNormal();
         set => Poner(11, value.GetNormal());
     }
     public override bool Closed => false;

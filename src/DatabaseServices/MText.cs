@@ -18,7 +18,7 @@ public class MText : Entity
     public MText() : base("MTEXT")
     {
         // Code 71 starts at 1, which is also the Attachment getter's fallback.
-        datos.AddRange([Pt(10, Geometry.Point3d.Origin), new DottedPair(1, ""), new DottedPair(71, 1)]);
+        datos.AddRange([Pt(10, Geometry.Point3d.Origin), new DottedPair(1, ""), new DottedPair(71, (int)AttachmentPoint.TopLeft)]);
     }
 
     /// <summary>
@@ -46,11 +46,7 @@ public class MText : Entity
             s = s.Replace(ParagraphBreak, "\n").Replace("\\~", " ");
 
             // \S...;
-            s = Regex.Replace(s, @"\\S([^;]*);", m =>
-            {
-                string t = m.Groups[1].Value.Replace('^', '/').Replace('#', '/');
-                return t;
-            });
+            s = Regex.Replace(s, @"\\S([^;]*);", m => m.Groups[1].Value.Replace('^', '/').Replace('#', '/'));
 
             // \A1; \H2x; \Cnn; etc.
             s = Regex.Replace(s, @"\\[ACcFfHhQTWp][^;]*;|\\[LlOoKk]", "");
@@ -77,7 +73,7 @@ public class MText : Entity
     /// <summary>
     ///     Gets and sets the attachment point.
     /// </summary>
-    public AttachmentPoint Attachment { get => (AttachmentPoint)I(71, 1);
+    public AttachmentPoint Attachment { get => (AttachmentPoint)I(71, (int)AttachmentPoint.TopLeft);
         set => Poner(71, (int)value); }
 
     /// <summary>

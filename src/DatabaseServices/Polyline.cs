@@ -59,8 +59,8 @@ public class Polyline : Curve
     }
 
     /// <summary>
-    /// Vertices en orden, cada uno con su abultamiento, grosores y flags de arista. Los códigos
-    /// 40/41/42/91 que no siguen a ningún vértice se ignoran.
+    /// Vertices en orden, cada uno con su abultamiento, grosores e identificador (código 91). Los
+    /// códigos 40/41/42/91 que no siguen a ningún vértice se ignoran.
     /// </summary>
     List<Vt> Vs()
     {
@@ -105,15 +105,15 @@ public class Polyline : Curve
     {
         AssertWriteEnabled();
         // Los vértices nuevos van donde estaban los anteriores o, si no hay ninguno, delante de la normal.
-        int pm = datos.FindIndex(EsVertice);
-        if (pm < 0)
+        int insercion = datos.FindIndex(EsVertice);
+        if (insercion < 0)
         {
-            pm = datos.FindIndex(x => x is object[] pt && pt.Length > 0 && pt[0] is int t && t == 210);
+            insercion = datos.FindIndex(x => x is object[] pt && pt.Length > 0 && pt[0] is int t && t == 210);
         }
 
-        if (pm < 0)
+        if (insercion < 0)
         {
-            pm = datos.Count;
+            insercion = datos.Count;
         }
 
         // The insertion index is taken before removal. No vertex entry lies before the first one
@@ -149,7 +149,7 @@ public class Polyline : Curve
             }
         }
 
-        datos.InsertRange(pm, nuevos);
+        datos.InsertRange(insercion, nuevos);
         Escribir();
     }
 
@@ -324,10 +324,10 @@ public class Polyline : Curve
             AssertWriteEnabled();
             // Code 43 is not a vertex code, so it survives Fijar's removal. When it is absent, it
             // is appended at the end of the data.
-            int io = Indice(43);
-            if (io >= 0)
+            int i43 = Indice(43);
+            if (i43 >= 0)
             {
-                datos[io] = new EvvoNia.Runtime.DottedPair(43, value);
+                datos[i43] = new EvvoNia.Runtime.DottedPair(43, value);
             }
             else
             {

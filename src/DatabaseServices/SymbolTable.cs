@@ -262,8 +262,7 @@ public sealed class BlockTableRecord : SymbolTableRecord, IEnumerable
             throw new Exception(ErrorStatus.NotInDatabase);
         }
 
-        ObjectId existente = entity.ObjectId;
-        if (!existente.IsNull)
+        if (!entity.ObjectId.IsNull)
         {
             throw new Exception(ErrorStatus.AlreadyInDb);
         }
@@ -271,10 +270,9 @@ public sealed class BlockTableRecord : SymbolTableRecord, IEnumerable
         // Runs the entity's pre-add check first, so a Solid3d without a primitive fails before
         // anything is written.
         entity.AntesDeAnadir();
-        object hecho = L.Call("net--entmake", [id.Lisp(), entity.datos.ToArray()]);
         // Any result other than an entity name is treated as a failed creation and throws
         // InvalidInput.
-        EntityName nombre = hecho is EntityName creado
+        EntityName nombre = L.Call("net--entmake", [id.Lisp(), entity.datos.ToArray()]) is EntityName creado
             ? creado
             : throw new Exception(ErrorStatus.InvalidInput, "AppendEntity " + entity.DxfName);
         entity.id = ObjectId.De(nombre.Handle);

@@ -86,7 +86,7 @@ public sealed class LayerTableRecord : SymbolTableRecord
     public LineWeight LineWeight
     {
         // A missing code 370 reads as -3.
-        get => (LineWeight)I(370, -3);
+        get => (LineWeight)I(370, (int)LineWeight.ByLineWeightDefault);
         set => Poner(370, (int)value);
     }
 
@@ -97,8 +97,8 @@ public sealed class LayerTableRecord : SymbolTableRecord
     {
         // Copies only codes 6, 62, 70, 290 and 370 after the type and name; other pairs in datos
         // are not sent.
-        var codigo = datos.Where(x => x is DottedPair { Car: int cod } && cod is 6 or 62 or 70 or 290 or 370);
-        L.Entmake([new DottedPair(0, "LAYER"), new DottedPair(2, Name), .. codigo]);
+        var pares = datos.Where(x => x is DottedPair { Car: int cod } && cod is 6 or 62 or 70 or 290 or 370);
+        L.Entmake([new DottedPair(0, "LAYER"), new DottedPair(2, Name), .. pares]);
     }
 }
 
