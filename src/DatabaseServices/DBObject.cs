@@ -11,7 +11,6 @@ using System.Globalization;
 using System.Linq;
 using EvvoNia.Runtime;
 using EvvoNia.Geometry;
-using g = EvvoNia.Geometry;
 using System;
 using System.Collections.Generic;
 namespace EvvoNia.DatabaseServices
@@ -50,7 +49,7 @@ namespace EvvoNia.DatabaseServices
 		/// </summary>
 		private protected DBObject(string dxf) => datos.Add(new DottedPair(0, dxf));
 		// --------------------------------------------------------------
-		internal static (string dxf, string adx) Info(Type t)
+		internal static (string adx, string dxf) Info(Type t)
 		{
 			// The first matching entry wins. For an unlisted type the search walks up the base
 			// classes that still derive from DBObject; with none left, it falls back to "AcDb"
@@ -110,7 +109,7 @@ namespace EvvoNia.DatabaseServices
 			{
 				// Tables get no property list; the name is all they keep.
 				r = (DBObject)Activator.CreateInstance(TipoDeDxf("TABLE:" + tabla, []), true)!;
-				((SymbolTable)(object)r).nombre = tabla;
+				((SymbolTable)r).nombre = tabla;
 			}
 			else
 			{
@@ -145,8 +144,8 @@ namespace EvvoNia.DatabaseServices
 			return null;
 		}
 		internal object? G(int c, int n = 0) => Codigo(datos, c, n);
-		internal g::Point3d P(int c, int n = 0) => (G(c, n) is g::Point3d p ? p : g::Point3d.Origin);
-		internal g::Vector3d V(int c, g::Vector3d def) => (G(c) is Point3d p ? p.GetAsVector() : def);
+		internal Point3d P(int c, int n = 0) => (G(c, n) is Point3d p ? p : Point3d.Origin);
+		internal Vector3d V(int c, Vector3d def) => (G(c) is Point3d p ? p.GetAsVector() : def);
 		internal double R(int c, double def = 0) => L.D(G(c), def);
 		internal int I(int c, int def = 0) => (G(c) is int i ? i : def);
 		internal string S(int c, string def = "") => G(c) as string ?? def;
@@ -338,11 +337,11 @@ namespace EvvoNia.DatabaseServices
 			if (ruta == null)
 				return null;
 			// Application names match ignoring case.
-			var g2 = ruta.Skip(1).OfType<object[]>().FirstOrDefault(g => g[0] is string n && n.Equals(applicationName, StringComparison.OrdinalIgnoreCase));
-			if (g2 != null)
+			var aplicacion = ruta.Skip(1).OfType<object[]>().FirstOrDefault(g => g[0] is string n && n.Equals(applicationName, StringComparison.OrdinalIgnoreCase));
+			if (aplicacion != null)
 			{
-				var vals = new List<TypedValue> { new(1001, g2[0]) };
-				vals.AddRange(g2.Skip(1).Select(TypedValue.DeLisp));
+				var vals = new List<TypedValue> { new(1001, aplicacion[0]) };
+				vals.AddRange(aplicacion.Skip(1).Select(TypedValue.DeLisp));
 				return new ResultBuffer(vals.ToArray());
 			}
 			return null;
@@ -369,7 +368,7 @@ namespace EvvoNia.DatabaseServices
 		/// <summary>
 		/// Builds the (code x y z) list form used for point groups.
 		/// </summary>
-		internal static object[] Pt(int c, g::Point3d p) => [c, p.X, p.Y, p.Z];
+		internal static object[] Pt(int c, Point3d p) => [c, p.X, p.Y, p.Z];
 		/// <summary>
 		/// An empty name gives a null id instead of a lookup.
 		/// </summary>

@@ -278,8 +278,7 @@ public sealed class Database : DisposableWrapper
             borrado?.Invoke(this, new ObjectErasedEventArgs(new ObjetoDesconocido { id = id }, true));
             return;
         }
-        // The result is taken as non-null via the ! operator.
-        var obj = DBObject.Abrir(id, OpenMode.ForRead, borrado: false)!;
+        var obj = DBObject.Abrir(id, OpenMode.ForRead, borrado: false);
         (n == "OBJECTAPPENDED" ? anadido : modificado)?.Invoke(this, new ObjectEventArgs(obj));
     }
 

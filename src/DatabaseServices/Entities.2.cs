@@ -97,7 +97,7 @@ public class Solid : Entity
     /// </summary>
     internal static int Esquina(short i) => i is < 0 or > 3
         ? throw new Exception(ErrorStatus.InvalidIndex)
-        : (int)i;
+        : i;
 
     public double Thickness
     {

@@ -10,7 +10,6 @@
  */
 using System;
 using System.Linq;
-using LC = EvvoNia.DatabaseServices.L;
 using EvvoNia.Geometry;
 
 namespace EvvoNia.DatabaseServices;
@@ -30,22 +29,22 @@ public sealed class AttributeCollection : System.Collections.IEnumerable
     /// Count, the indexer and enumeration each pay for a full scan. The walk ends when entnext
     /// returns something other than an entity name.
     /// </summary>
-    private System.Collections.Generic.List<ObjectId> Ids()
+    private List<ObjectId> Ids()
     {
-        var r = new System.Collections.Generic.List<ObjectId>();
+        var r = new List<ObjectId>();
         // An insert not yet in the drawing has no following entities, so an empty list is returned
         // without calling the host.
         if (ins.id.IsNull) return r;
-        object e = EvvoNia.DatabaseServices.L.Call("entnext", ins.id.Lisp());
+        object e = L.Call("entnext", ins.id.Lisp());
         while (e is EvvoNia.Runtime.EntityName name)
         {
-            var datos = new System.Collections.Generic.List<object>();
-            datos.AddRange(EvvoNia.DatabaseServices.L.Lista(EvvoNia.DatabaseServices.L.Call("entget", name)));
+            var datos = new List<object>();
+            datos.AddRange(L.Lista(L.Call("entget", name)));
             // Only a contiguous run of ATTRIB entities right after the insert is collected; the
             // first entity of any other type ends the scan.
             if ((DBObject.Codigo(datos, 0) as string) != "ATTRIB") break;
             r.Add(ObjectId.De(name.Handle));
-            e = EvvoNia.DatabaseServices.L.Call("entnext", name);
+            e = L.Call("entnext", name);
         }
         return r;
     }
@@ -67,7 +66,7 @@ public sealed class AttributeCollection : System.Collections.IEnumerable
         EvvoNia.Runtime.EntityName nuevo;
         // The host function receives the insert's name followed by every entry of the attribute's
         // list as separate arguments; any result other than an entity name counts as failure.
-        if (EvvoNia.DatabaseServices.L.Call(
+        if (L.Call(
                 "net--atributo", ins.id.Lisp(), attributeToAdd.datos.ToArray()
             ) is EvvoNia.Runtime.EntityName name)
             nuevo = name;
@@ -154,7 +153,7 @@ public class AttributeReference : DBText
             (70, attDef.I(70, 0) & 0xF),
             (10, attDef.Position.TransformBy(blockTransform)),
             (11, attDef.AlignmentPoint.TransformBy(blockTransform)),
-            (50, attDef.Rotation + System.Math.Atan2(ejeX.Y, ejeX.X)));
+            (50, attDef.Rotation + Math.Atan2(ejeX.Y, ejeX.X)));
     }
 }
 
@@ -252,9 +251,9 @@ public class Hatch : Entity
 
     /// <summary>Parte la lista en datos generales, definición de lazos y resto (sin las
     /// líneas del patrón).</summary>
-    private (System.Collections.Generic.List<object> General,
-             System.Collections.Generic.List<object> Lazos,
-             System.Collections.Generic.List<object> Resto) Partes()
+    private (List<object> General,
+             List<object> Lazos,
+             List<object> Resto) Partes()
     {
         // A negative result from Indice means the entry is absent, as the checks below rely on.
         int iLazos = Indice(91, 0);
@@ -262,25 +261,25 @@ public class Hatch : Entity
         // Without a loop count entry, the whole list counts as general data and there are no loops
         // or tail.
         if (iLazos < 0)
-            return (datos.ToList(), new System.Collections.Generic.List<object>(),
-                    new System.Collections.Generic.List<object>());
+            return (datos.ToList(), new List<object>(),
+                    new List<object>());
         // If there is no 75 entry, the loops run to the end of the list.
         int finLazos = iPatron < 0 ? datos.Count : iPatron;
         var resto = datos.Skip(finLazos).ToList();
         // In the tail, a code 78 entry starts what the summary calls the pattern lines. That entry
         // and the run of codes 43, 44, 45, 46, 49, 53 and 79 after it are dropped, so no rebuild
         // keeps them.
-        int iAsoc = resto.FindIndex(x =>
+        int iLineas = resto.FindIndex(x =>
             x is EvvoNia.Runtime.DottedPair dp && dp.Car is int c && c == 78);
-        if (iAsoc >= 0)
+        if (iLineas >= 0)
         {
-            int finAsoc = resto.FindIndex(iAsoc + 1, x =>
+            int finLineas = resto.FindIndex(iLineas + 1, x =>
                 !(x is EvvoNia.Runtime.DottedPair dp && dp.Car is int c &&
                   (c is 43 or 44 or 45 or 46 or 49 or 53 or 79)));
-            // If the run reaches the end of the list, finAsoc is -1 and everything from the 78
+            // If the run reaches the end of the list, finLineas is -1 and everything from the 78
             // entry onward is removed. For a tail of [75, 76, 52, 41, 78, 53, 43, 44, 98], entries
             // 78 through 44 are removed and 98 stays.
-            resto.RemoveRange(iAsoc, (finAsoc < 0 ? resto.Count : finAsoc) - iAsoc);
+            resto.RemoveRange(iLineas, (finLineas < 0 ? resto.Count : finLineas) - iLineas);
         }
         // General data stops just before the 91 entry, and loop data starts just after it; the 91
         // entry itself is left out so callers can write a fresh count.
@@ -291,11 +290,11 @@ public class Hatch : Entity
     /// Replaces every current loop with the given entries and writes the result to the host with
     /// Escribir. Callers pass a count n that matches the loops they built.
     /// </summary>
-    private void PonerLazos(System.Collections.Generic.List<object> lazos, int n)
+    private void PonerLazos(List<object> lazos, int n)
     {
         AssertWriteEnabled();
         var (general, _, resto) = Partes();
-        datos = new System.Collections.Generic.List<object>(general)
+        datos = new List<object>(general)
         {
             new EvvoNia.Runtime.DottedPair(91, n)
         };
@@ -313,7 +312,7 @@ public class Hatch : Entity
         var (general, lazos, resto) = Partes();
         // With no loop count entry, datos is left untouched.
         if (Indice(91, 0) < 0) return;
-        datos = new System.Collections.Generic.List<object>(general)
+        datos = new List<object>(general)
         {
             new EvvoNia.Runtime.DottedPair(91, I(91, 0))
         };
@@ -330,7 +329,7 @@ public class Hatch : Entity
         // "SOLID" in any letter case sets the code 70 flag to 1, and any other name sets it to 0;
         // the name is stored in upper case. The pattern lines are removed first, so none from the
         // previous pattern remain.
-        bool solid = patName.Equals("SOLID", System.StringComparison.OrdinalIgnoreCase);
+        bool solid = patName.Equals("SOLID", StringComparison.OrdinalIgnoreCase);
         QuitarLineas();
         PonerVarios(
             (2, patName.ToUpperInvariant()),
@@ -377,7 +376,7 @@ public class Hatch : Entity
     public int NumberOfLoops => I(91, 0);
 
     /// <summary>Área calculada por AutoCAD de la hatch.</summary>
-    public double Area => id.IsNull ? 0.0 : LC.D(LC.Call("vlax-get", Vla(), "Area"), 0.0);
+    public double Area => id.IsNull ? 0.0 : L.D(L.Call("vlax-get", Vla(), "Area"), 0.0);
 
     /// <summary>
     /// Builds a polyline loop. Bit 2 is forced on in the loop type, code 72 records whether bulges
@@ -392,21 +391,21 @@ public class Hatch : Entity
         int n = vertices.Count;
         // A final point that repeats the first within the global tolerance is dropped; a square
         // given as 5 points with the last equal to the first is stored with 4.
-        if (n > 1 && vertices[0].GetDistanceTo(vertices[n - 1]) < EvvoNia.Geometry.Tolerance.Global.EqualPoint)
+        if (n > 1 && vertices[0].GetDistanceTo(vertices[n - 1]) < Tolerance.Global.EqualPoint)
             n--;
         // Bulges are written only if one of the first n is nonzero; missing entries past the end
         // of the collection become 0. With 4 vertices and bulges [0, 0.5], the stored bulges are
         // 0, 0.5, 0, 0.
-        bool convexo = bulges.Take(n).Any(b => b != 0);
+        bool conBultos = bulges.Take(n).Any(b => b != 0);
         lazos.AddRange(new object[] {
             new EvvoNia.Runtime.DottedPair(92, (int)loopType | 2),
-            new EvvoNia.Runtime.DottedPair(72, convexo ? 1 : 0),
+            new EvvoNia.Runtime.DottedPair(72, conBultos ? 1 : 0),
             new EvvoNia.Runtime.DottedPair(73, 1),
             new EvvoNia.Runtime.DottedPair(93, n) });
         for (int i = 0; i < n; i++)
         {
             lazos.Add(new object[] { 10, vertices[i].X, vertices[i].Y });
-            if (convexo)
+            if (conBultos)
                 lazos.Add(new EvvoNia.Runtime.DottedPair(42, i < bulges.Count ? bulges[i] : 0.0));
         }
         lazos.Add(new EvvoNia.Runtime.DottedPair(97, 0));
@@ -422,7 +421,7 @@ public class Hatch : Entity
     {
         var lazos = Partes().Lazos;
         var objetos = dbObjectIds.Cast<ObjectId>()
-            .Select(i => (i, datos: LC.Lista(LC.Call("entget", i.Lisp())).ToList()))
+            .Select(i => (i, datos: L.Lista(L.Call("entget", i.Lisp())).ToList()))
             .ToList();
         // Caso común: un único contorno polilínea cerrado. Se trata igual que los lazos
         // creados por AppendLoop, guardando todos los vértices (y bultos) como puntos.
@@ -431,24 +430,24 @@ public class Hatch : Entity
             // Each code 10 list entry adds a vertex with zero bulge, and a code 42 pair sets the
             // bulge of the most recent vertex. A bulge that appears before any vertex is ignored.
             // No closing-point check is made here.
-            var vertices = new System.Collections.Generic.List<(double x, double y, double bulge)>();
+            var vertices = new List<(double x, double y, double bulge)>();
             foreach (var o in objetos[0].datos)
             {
                 if (o is object[] v && v.Length >= 3 && v[0] is int code && code == 10)
-                    vertices.Add((LC.D(v[1], 0), LC.D(v[2], 0), 0));
+                    vertices.Add((L.D(v[1], 0), L.D(v[2], 0), 0));
                 else if (o is EvvoNia.Runtime.DottedPair dp && dp.Car is int c && c == 42 && vertices.Count > 0)
-                    vertices[^1] = (vertices[^1].x, vertices[^1].y, LC.D(dp.Cdr, 0));
+                    vertices[^1] = (vertices[^1].x, vertices[^1].y, L.D(dp.Cdr, 0));
             }
-            bool convexo = vertices.Any(v => v.bulge != 0);
+            bool conBultos = vertices.Any(v => v.bulge != 0);
             lazos.AddRange(new object[] {
                 new EvvoNia.Runtime.DottedPair(92, (int)loopType | 2),
-                new EvvoNia.Runtime.DottedPair(72, convexo ? 1 : 0),
+                new EvvoNia.Runtime.DottedPair(72, conBultos ? 1 : 0),
                 new EvvoNia.Runtime.DottedPair(73, 1),
                 new EvvoNia.Runtime.DottedPair(93, vertices.Count) });
             foreach (var v in vertices)
             {
                 lazos.Add(new object[] { 10, v.x, v.y });
-                if (convexo) lazos.Add(new EvvoNia.Runtime.DottedPair(42, v.bulge));
+                if (conBultos) lazos.Add(new EvvoNia.Runtime.DottedPair(42, v.bulge));
             }
         }
         else
@@ -468,7 +467,7 @@ public class Hatch : Entity
             void poner(double ang1, double ang2) => lazos.AddRange(new object[] {
                 new EvvoNia.Runtime.DottedPair(72, 2),
                 new object[] { 10, origen.X, origen.Y },
-                new EvvoNia.Runtime.DottedPair(40, LC.D(DBObject.Codigo(datos, 40), 0.0)),
+                new EvvoNia.Runtime.DottedPair(40, L.D(DBObject.Codigo(datos, 40), 0.0)),
                 new EvvoNia.Runtime.DottedPair(50, ang1),
                 new EvvoNia.Runtime.DottedPair(51, ang2),
                 new EvvoNia.Runtime.DottedPair(73, 1) });
@@ -488,8 +487,8 @@ public class Hatch : Entity
                     poner(0.0, Math.PI * 2);
                     break;
                 case "ARC":
-                    poner(LC.D(DBObject.Codigo(datos, 50), 0.0),
-                          LC.D(DBObject.Codigo(datos, 51), 0.0));
+                    poner(L.D(DBObject.Codigo(datos, 50), 0.0),
+                          L.D(DBObject.Codigo(datos, 51), 0.0));
                     break;
                 // Any other entity type throws, naming the type. The loop entries built so far are
                 // discarded because PonerLazos is never reached, so the hatch is unchanged.
@@ -506,7 +505,7 @@ public class Hatch : Entity
         // code 97 is 0.
         var asociadas = Associative
             ? objetos.Select(o => (object)new EvvoNia.Runtime.DottedPair(330, o.i.Lisp())).ToList()
-            : new System.Collections.Generic.List<object>();
+            : new List<object>();
         lazos.Add(new EvvoNia.Runtime.DottedPair(97, asociadas.Count));
         lazos.AddRange(asociadas);
         PonerLazos(lazos, NumberOfLoops + 1);
@@ -566,7 +565,7 @@ public abstract class Dimension : Entity
         if (!estilo.IsNull)
             datos.Add(
                 new EvvoNia.Runtime.DottedPair(
-                    3, EvvoNia.DatabaseServices.Database.Activa.NombreDe(estilo)));
+                    3, Database.Activa.NombreDe(estilo)));
     }
     /// <summary>
     /// Adds no type, text or style entries; RadialDimension's internal constructor relies on it.
@@ -586,7 +585,7 @@ public abstract class Dimension : Entity
         // the id back depends on that name resolving.
         get => DBObject.Estilo("DIMSTYLE", DimensionStyleName);
         set => Poner(
-            3, EvvoNia.DatabaseServices.Database.Activa.NombreDe(value));
+            3, Database.Activa.NombreDe(value));
     }
     public string DimensionStyleName
     {
@@ -605,8 +604,8 @@ public abstract class Dimension : Entity
         set => Poner(53, value);
     }
     /// <summary>
-    /// Bit 128 of code 70 clear means the default text position. The constructors store only 0, 1
-    /// or 4 there, so new dimensions report true.
+    /// Bit 128 of code 70 clear means the default text position. The constructors store only 0, 1,
+    /// 3 or 4 there, so new dimensions report true.
     /// </summary>
     public bool UsingDefaultTextPosition => (I(70, 0) & 128) == 0;
     public Vector3d Normal

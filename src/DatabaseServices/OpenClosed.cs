@@ -245,8 +245,8 @@ namespace EvvoNia.DatabaseServices
             }
             // A list with an int code and at least three items is read as a point, and falls back
             // to the origin when Point3d.FromLisp returns null.
-            if (par is object[] xs && xs.Length >= 3 && xs[0] is int c2)
-                return new TypedValue(c2, Point3d.FromLisp(xs[1..]) ?? Point3d.Origin);
+            if (par is object[] xs && xs.Length >= 3 && xs[0] is int c)
+                return new TypedValue(c, Point3d.FromLisp(xs[1..]) ?? Point3d.Origin);
             // Any other shape yields code -9999 with a null value instead of throwing.
             return new TypedValue(-9999);
         }

@@ -12,8 +12,7 @@ using EvvoNia.Runtime;
 namespace EvvoNia.DatabaseServices;
 
 /// <summary>
-/// A multi-purpose Runtime.Abstraction.ResultBuffer abstraction for messaging between lisp and
-/// Runtime.
+/// A multi-purpose buffer of TypedValue entries for messaging between Lisp and .NET.
 /// </summary>
 public sealed class ResultBuffer : DisposableWrapper, IEnumerable<TypedValue>
 {
@@ -139,9 +138,8 @@ public sealed class ResultBuffer : DisposableWrapper, IEnumerable<TypedValue>
             // into, so nested arrays nest their markers.
             case object[] l:
             {
-                object[] arr = l;
                 Add(new TypedValue((int)LispDataType.ListBegin));
-                foreach (object x in arr)
+                foreach (object x in l)
                     Valor(x);
 
                 Add(new TypedValue((int)LispDataType.ListEnd));
